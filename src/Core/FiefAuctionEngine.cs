@@ -355,7 +355,7 @@ namespace CalradiaRoundtable.Core
         }
 
         public static void ApplyGrantMode(Kingdom kingdom, KingdomState state, FiefAuctionState auction,
-            FiefGrantMode mode, Clan grantTo)
+            FiefGrantMode mode, Clan grantTo = null)
         {
             if (auction == null) return;
 

@@ -1087,7 +1087,7 @@ namespace CalradiaRoundtable.Core
             {
                 // AI 统治家族提案，决议据此生成
                 Clan ruling = kingdom.RulingClan ?? kingdom.Leader?.Clan;
-                MobilizationLevel proposal = ruling != null ? DraftGenerator.GetClanProposal(kingdom, ruling) : MobilizationLevel.Peace;
+                MobilizationLevel proposal = ruling != null ? DraftGenerator.GetClanProposal(kingdom, ruling) : MobilizationLevel.Build;
                 state.CurrentResolution = DraftGenerator.GenerateResolutionWithProposal(kingdom, state, ruling, proposal);
                 // 宗主提案
                 RoundtableEvents.RaiseResolutionPassed(kingdom, state.CurrentResolution);

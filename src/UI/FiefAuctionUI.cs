@@ -301,7 +301,7 @@ namespace CalradiaRoundtable.UI
                         // nothing is bid.
                         if (FiefAuctionEngine.ApplyFiefLoan(state, playerClan, auction, gap))
                         {
-                            PlacePlayerBid(auction, playerClan, targetBid);
+                            PlacePlayerBid(auction, playerClan, targetBid, true);
                         }
                     },
                     OnCancel = () => { }
@@ -321,19 +321,19 @@ namespace CalradiaRoundtable.UI
                 {
                     if (FiefAuctionEngine.ApplyFiefLoan(state, playerClan, auction, gap))
                     {
-                        PlacePlayerBid(auction, playerClan, targetBid);
+                        PlacePlayerBid(auction, playerClan, targetBid, true);
                     }
                 },
                 () => { }), true);
         }
 
-        private static void PlacePlayerBid(FiefAuctionState auction, Clan clan, int amount)
+        private static void PlacePlayerBid(FiefAuctionState auction, Clan clan, int amount, bool fromLoan = false)
         {
             // The bid is routed by V2Enabled at the moment of placement, not by the mode the
             // dialog opened under.
             if (FiefAuctionEngine.V2Enabled)
             {
-                FiefAuctionEngine.PlaceSealedBid(auction, clan, amount, isAi: false);
+                FiefAuctionEngine.PlaceSealedBid(auction, clan, amount, fromLoan);
             }
             else
             {

@@ -87,9 +87,9 @@ namespace CalradiaRoundtable.UI
                         gp.Type.ToString(),
                         Localizer.Pick(gp.Name, gp.NameEn) + (isCurrent ? Localizer.Get("gov_current_mark") : ""),
                         isCurrent ? Localizer.Get("gov_state_current") : Localizer.Get("gov_state_changeable"),
-                        changeable: !isCurrent,
-                        reason: isCurrent ? Localizer.Get("gov_current_reason") : null,
-                        description: Localizer.Pick(gp.Summary, gp.SummaryEn)));
+                        enabled: !isCurrent,
+                        disabledReason: isCurrent ? Localizer.Get("gov_current_reason") : null,
+                        detail: Localizer.Pick(gp.Summary, gp.SummaryEn)));
                 }
 
                 M2ChoiceScreen.Request(new M2ChoiceRequest
@@ -205,9 +205,9 @@ namespace CalradiaRoundtable.UI
                             canAfford
                                 ? string.Format(Localizer.Get("gov_pay_line"), ReformInfluenceCost, ReformGoldCost)
                                 : Localizer.Get("gov_pay_short"),
-                            changeable: canAfford,
-                            reason: canAfford ? null : cautious,
-                            description: cautious),
+                            enabled: canAfford,
+                            disabledReason: canAfford ? null : cautious,
+                            detail: cautious),
                     },
                     MultiSelect = false,
                     PrimaryLabel = Localizer.Get("gov_apply_yes"),

@@ -23,14 +23,16 @@ namespace CalradiaRoundtable.UI.Gauntlet
         public bool Enabled = true;
         public string DisabledReason;
         public string Detail;
+        /// <summary>Ticked when the screen opens.</summary>
+        public bool InitiallySelected;
 
         public M2ChoiceItem() { }
 
         public M2ChoiceItem(string id, string title, string hint = "", bool enabled = true,
-            string disabledReason = null, string detail = null)
+            string disabledReason = null, string detail = null, bool initiallySelected = false)
         {
             Id = id; Title = title; Hint = hint; Enabled = enabled;
-            DisabledReason = disabledReason; Detail = detail;
+            DisabledReason = disabledReason; Detail = detail; InitiallySelected = initiallySelected;
         }
     }
 
@@ -148,6 +150,7 @@ namespace CalradiaRoundtable.UI.Gauntlet
             {
                 _req = req;
                 _selected.Clear();
+                if (req.Items != null) foreach (var it in req.Items) if (it.InitiallySelected) _selected.Add(it.Id);
                 _detailId = null;
                 _page = 0;
 
