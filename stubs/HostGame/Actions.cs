@@ -26,6 +26,15 @@ namespace TaleWorlds.CampaignSystem.Actions
         }
     }
 
+    public static class DestroyClanAction
+    {
+        /// <summary>The clan leaves the campaign's clans.</summary>
+        public static void Apply(Clan destroyedClan)
+        {
+            if (destroyedClan != null) Campaign.Current.Clans.Remove(destroyedClan);
+        }
+    }
+
     public static class ChangeClanInfluenceAction
     {
         public static void Apply(Clan clan, float amount)

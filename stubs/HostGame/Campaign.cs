@@ -104,6 +104,14 @@ namespace TaleWorlds.CampaignSystem
         public static MBReadOnlyList<Clan> All => new MBReadOnlyList<Clan>(Campaign.Current?.Clans ?? new List<Clan>());
         public static Clan PlayerClan => Hero.MainHero?.Clan;
 
+        /// <summary>A new clan joins the campaign's clans; the caller names it and gives it a kingdom and a leader.</summary>
+        public static Clan CreateClan(string stringId)
+        {
+            var clan = new Clan { StringId = stringId };
+            Campaign.Current.Clans.Add(clan);
+            return clan;
+        }
+
         public TextObject Name { get; set; }
         public Kingdom Kingdom { get; set; }
         public Hero Leader { get; set; }
@@ -156,6 +164,8 @@ namespace TaleWorlds.CampaignSystem
         public TextObject Name { get; set; }
         public TextObject FirstName { get; set; }
         public Clan Clan { get; set; }
+        public Hero Spouse { get; set; }
+        public List<Hero> Children { get; } = new List<Hero>();
         public int Gold { get; set; }
         public float Age { get; set; } = 30f;
         public int Level { get; set; } = 10;
