@@ -35,7 +35,7 @@ namespace TaleWorlds.CampaignSystem
         public Hero ConversationHero { get; set; }
         public readonly List<CampaignBehaviorBase> Behaviors = new List<CampaignBehaviorBase>();
 
-        internal static string PairKey(string a, string b) => string.CompareOrdinal(a, b) < 0 ? a + "|" + b : b + "|" + a;
+        public static string PairKey(string a, string b) => string.CompareOrdinal(a, b) < 0 ? a + "|" + b : b + "|" + a;
 
         public void SetWar(IFaction a, IFaction b, bool atWar)
         {

@@ -83,6 +83,7 @@ namespace TaleWorlds.SaveSystem
                 if (a == null) continue;
                 var pe = Write("p", p.GetValue(value), p.PropertyType);
                 pe.SetAttributeValue("id", a.LocalSaveId);
+                pe.SetAttributeValue("name", p.Name);
                 e.Add(pe);
             }
             return e;
