@@ -51,10 +51,15 @@ namespace HostLauncher
             _saveTypes = new SaveableTypes(new[] { typeof(Campaign).Assembly, ModAssembly });
             HostUi.Printed += OnMessage;
             HostUi.Opened += OnInquiry;
+            // The host loads each module once per process, as it starts.
+            if (Loaded.TryGetValue(type, out var loaded)) { SubModule = loaded; return; }
             SubModule = (MBSubModuleBase)Activator.CreateInstance(ModAssembly.GetType(type, true));
+            Loaded[type] = SubModule;
             Call("OnSubModuleLoad");
             Call("OnBeforeInitialModuleScreenSetAsRoot");
         }
+
+        private static readonly Dictionary<string, MBSubModuleBase> Loaded = new Dictionary<string, MBSubModuleBase>();
 
         public void Dispose()
         {
