@@ -116,7 +116,8 @@ namespace CalradiaRoundtable.Core
         public static bool CanAfford(Clan clan, int influence, int gold)
         {
             if (clan == null) return false;
-            return clan.Influence >= influence && (clan.Leader?.Gold ?? clan.Gold) >= gold;
+            // 零代价（建设、防御）不看余额：影响力为负的家族也提得起
+            return (influence <= 0 || clan.Influence >= influence) && (clan.Leader?.Gold ?? clan.Gold) >= gold;
         }
 
         public static string DescribeCost(int influence, int gold)
