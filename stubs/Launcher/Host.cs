@@ -51,6 +51,8 @@ namespace HostLauncher
             _saveTypes = new SaveableTypes(new[] { typeof(Campaign).Assembly, ModAssembly });
             HostUi.Printed += OnMessage;
             HostUi.Opened += OnInquiry;
+            // The user's personal (Documents) folder exists on the host's machine; mods keep their settings under it.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify));
             // The host loads each module once per process, as it starts.
             if (Loaded.TryGetValue(type, out var loaded)) { SubModule = loaded; return; }
             SubModule = (MBSubModuleBase)Activator.CreateInstance(ModAssembly.GetType(type, true));
