@@ -118,6 +118,7 @@ namespace CalradiaRoundtable.Core
                     // 会话级状态清零
                     RoundtableEngine.ClearStates(); FiefAuctionEngine.Reset();
                     WarMeritTracker.Reset(); StateManager.ResetFatigueCache();
+                    ClanMotionRegistry.Clear(); ClanFoundationRegistry.Clear();
                     starter.AddBehavior(new RoundtableBehavior());
                     starter.AddBehavior(new RoundtableObserver());
                     RegisterConversationLines(starter);

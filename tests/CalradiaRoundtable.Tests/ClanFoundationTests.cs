@@ -11,13 +11,11 @@ namespace CalradiaRoundtable.Tests
 {
     public class ClanFoundationTests
     {
-        /// <summary>A world with clan founding on; the registries are static, so each test starts them empty.</summary>
+        /// <summary>A world with clan founding on.</summary>
         private static Play Start(string world, System.Action<XElement> edit = null)
         {
             var play = new Play(world, edit);
             Play.Settings.ClanFoundationEnabled = true;
-            ClanMotionRegistry.Clear();
-            ClanFoundationRegistry.Clear();
             return play;
         }
 

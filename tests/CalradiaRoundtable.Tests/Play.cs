@@ -59,6 +59,12 @@ namespace CalradiaRoundtable.Tests
             return File.Exists(path) ? File.ReadAllText(path) : "";
         }
 
-        public void Dispose() => Host.Dispose();
+        /// <summary>Closes what the player left open, as leaving the campaign does, so the next one starts clean.</summary>
+        public void Dispose()
+        {
+            for (int i = 0; i < 10 && (Host.TopMovie != null || TaleWorlds.Library.HostUi.OpenInquiry != null); i++)
+                Host.Execute(Host.TopMovie != null ? "esc" : TaleWorlds.Library.HostUi.OpenInquiry is TaleWorlds.Core.SceneNotificationData ? "ok" : "no");
+            Host.Dispose();
+        }
     }
 }

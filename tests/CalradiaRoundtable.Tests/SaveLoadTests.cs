@@ -21,7 +21,6 @@ namespace CalradiaRoundtable.Tests
                 play.Run("war vlandia sturgia", "day", "save " + file);
                 level = (int)RoundtableEngine.GetState(play.Kingdom("sturgia")).CurrentResolution.Level;
             }
-            ClanMotionRegistry.Clear();
 
             using var loaded = new Play("ruler.xml");
             Assert.Contains("loaded", loaded.Run("load " + file));
