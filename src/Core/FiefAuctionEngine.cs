@@ -1205,6 +1205,14 @@ namespace CalradiaRoundtable.Core
         {
             if (auction == null || auction.Finalized) return;
 
+            // 密封竞价：已退出角逐者（让位、被收买）不得中标，由未退出者中出价最高者得。
+            if (auction.Contestants != null && auction.Contestants.Any(c => c.BidAmount > 0))
+            {
+                var top = auction.Contestants.Where(c => !c.Withdrawn && c.BidAmount > 0).OrderByDescending(c => c.BidAmount).FirstOrDefault();
+                auction.CurrentBidderClanId = top?.ClanId;
+                auction.CurrentBid = top?.BidAmount ?? 0;
+            }
+
             // With no bid the clan id points at nobody, so the top contributor receives the fief
             // free. CurrentBid stays 0 and nothing is charged.
             Clan winner = FindClan(auction.CurrentBidderClanId);
