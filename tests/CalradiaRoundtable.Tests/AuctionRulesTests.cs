@@ -8,11 +8,8 @@ using static CalradiaRoundtable.Core.FiefAuctionEngine;
 
 namespace CalradiaRoundtable.Tests
 {
-    public class AuctionRulesTests : IDisposable
+    public class AuctionRulesTests
     {
-        public AuctionRulesTests() => Fief.ForgetSettings();
-        public void Dispose() => Fief.ForgetSettings();
-
         [Fact]
         public void BidsMustBeatTheTopAndBeAffordableAndSealedBidsFollowTheWealthShareAndTheFloor()
         {

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using CalradiaRoundtable.Core;
 using CalradiaRoundtable.Models;
@@ -11,16 +10,6 @@ namespace CalradiaRoundtable.Tests
     /// <summary>Shared steps of the fief jobs.</summary>
     internal static class Fief
     {
-        /// <summary>
-        /// The mod keeps the settings panel in a file that outlives a Play (beside the tests here, as the
-        /// host's Documents folder is missing); removing it lets every test start from the defaults.
-        /// </summary>
-        public static void ForgetSettings()
-        {
-            var file = Path.Combine("Mount and Blade II Bannerlord", "Configs", "ModSettings", "CalradiaRoundtable", "crt_settings.txt");
-            if (File.Exists(file)) File.Delete(file);
-        }
-
         /// <summary>
         /// Harlow's army (with Vance) beats Ulf at Ridgewatch, the first council is left to the realm,
         /// the given commands run, Harlow takes the castle and a day passes (the crown takes it, day 2).
@@ -50,11 +39,8 @@ namespace CalradiaRoundtable.Tests
             => new[] { "talk " + hero, "say 1" }.Concat(rows.SelectMany(r => new[] { "click ExecuteChoice" + r, "click ExecutePrimary" })).ToArray();
     }
 
-    public class FiefTests : IDisposable
+    public class FiefTests
     {
-        public FiefTests() => Fief.ForgetSettings();
-        public void Dispose() => Fief.ForgetSettings();
-
         [Fact]
         public void WarMeritRanksTheWinningArmyForTheCapturedFiefAndInfluenceWithoutABattle()
         {
