@@ -424,8 +424,9 @@ namespace CalradiaRoundtable.UI
         {
             ShowPicker(title, headLine, items, primaryLabel, id =>
             {
-                // Clans are matched by StringId. A clan that no longer exists gives a notice and
-                // returns false, which resets the session.
+                // Clans are matched by StringId. A clan that no longer exists gives a notice.
+                // act's bool is its success, not a hand-off, so every outcome returns false and
+                // ends the session in Reset.
                 var clan = Clan.All.FirstOrDefault(c => c.StringId == id);
                 if (clan == null)
                 {
@@ -433,7 +434,8 @@ namespace CalradiaRoundtable.UI
                     RoundtableDiagnostics.Notify(Localizer.Get("politics_target_gone"));
                     return false; // 翻回人脉一览，别让玩家找不着路
                 }
-                return act(clan);
+                act(clan);
+                return false;
             });
         }
 

@@ -149,7 +149,7 @@ namespace CalradiaRoundtable.UI
                 // 尚待裁决的动议，统一在这里列出
                 var motions = ClanMotionRegistry.PendingFor(kingdom);
                 if (motions.Count > 0)
-                    items.Add(new M2ChoiceItem("motion", Localizer.Get("privy_agenda_motion"),
+                    items.Add(new M2ChoiceItem("motion", Localizer.Get("privy_agenda_motion", motions.Count),
                         Localizer.Get("privy_agenda_motion_hint", motions.Count), true, null,
                         Localizer.Get("privy_agenda_motion_detail", motions.Count)));
             }

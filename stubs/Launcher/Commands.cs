@@ -31,7 +31,7 @@ namespace HostLauncher
   click <Command> | esc                               (the Gauntlet screen on top)
   war <k1> <k2> | peace <k1> <k2> | capture <settlement> <clan> | ruler <kingdom> <clan>
   move <party> <x> <y> | army <leaderParty> [party...] | battle <winnerParty> <loserParty>
-  gold <hero> <n> | influence <clan> <n>
+  gold <hero> <n> | influence <clan> <n> | relation <hero> <hero> <n>
   settings | set <Property> <value>
   save <file> | load <file>
   model healing <party> | recruit <tier> <hero> | volunteer <hero> <index> <settlement>
@@ -79,6 +79,7 @@ namespace HostLauncher
                     case "battle": Battle(P(a[1]), P(a[2])); break;
                     case "gold": H(a[1]).Gold = int.Parse(a[2]); break;
                     case "influence": C(a[1]).Influence = Num(a[2]); break;
+                    case "relation": H(a[1]).SetPersonalRelation(H(a[2]), int.Parse(a[3])); break;
                     case "settings": Settings(); return true;
                     case "set": Set(a[1], string.Join(" ", a.Skip(2))); break;
                     case "save": Save(a[1]); Out.WriteLine("saved " + a[1]); return true;
