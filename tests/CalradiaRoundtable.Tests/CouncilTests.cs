@@ -1,10 +1,7 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using CalradiaRoundtable.Core;
-using CalradiaRoundtable.Core.Settings;
 using CalradiaRoundtable.Models;
 using Xunit;
 
@@ -12,20 +9,6 @@ namespace CalradiaRoundtable.Tests
 {
     public class CouncilTests
     {
-        /// <summary>
-        /// The mod keeps its settings file under the personal Documents folder, which resolves to
-        /// nothing (the working folder) unless it exists. Made under Play's home before the mod
-        /// fixes the path, the file goes when Play clears that home, so a setting one test changes
-        /// is not loaded again by the next.
-        /// </summary>
-        [ModuleInitializer]
-        internal static void SettingsUnderPlayHome()
-        {
-            Environment.SetEnvironmentVariable("HOME", Play.Home);
-            Directory.CreateDirectory(Path.Combine(Play.Home, "Documents"));
-            SettingsPersistence.PeekModLanguage();
-        }
-
         /// <summary>World edit: the player's clan leaves Westmarch, so every realm is the AI's and no council waits on the player.</summary>
         internal static void NoPlayerRealm(XElement w) =>
             w.Elements("Clan").First(c => (string)c.Attribute("id") == "clan_player").SetAttributeValue("kingdom", null);
