@@ -22,7 +22,6 @@ namespace TaleWorlds.CampaignSystem
 
         public CampaignTimeControlMode TimeControlMode { get; set; } = CampaignTimeControlMode.StoppablePlay;
         public double ElapsedDays { get; set; }
-        public bool IsLoadedGame { get; set; }
 
         public readonly List<Kingdom> Kingdoms = new List<Kingdom>();
         public readonly List<Clan> Clans = new List<Clan>();
@@ -57,7 +56,6 @@ namespace TaleWorlds.CampaignSystem
         private CampaignTime(double days) { _days = days; }
 
         public static CampaignTime Now => new CampaignTime(Campaign.Current?.ElapsedDays ?? 0);
-        public static CampaignTime Days(float days) => new CampaignTime(days);
         public double ToDays => _days;
         public int GetYear => StartYear + (int)(_days / DaysInYear);
         public Seasons GetSeasonOfYear => (Seasons)((int)(_days % DaysInYear) / DaysInSeason);
@@ -175,7 +173,6 @@ namespace TaleWorlds.CampaignSystem
         public bool IsFugitive { get; set; }
         public bool IsActive => IsAlive && !IsPrisoner && !IsFugitive;
         public bool IsWanderer { get; set; }
-        public bool IsLord => !IsWanderer;
         public bool IsKnownToPlayer { get; set; } = true;
         public CharacterObject CharacterObject { get; }
         public CharacterObject Template { get; set; }
@@ -241,7 +238,6 @@ namespace TaleWorlds.CampaignSystem
     public interface IDataStore
     {
         bool IsSaving { get; }
-        bool IsLoading { get; }
         bool SyncData<T>(string key, ref T data);
     }
 
@@ -249,7 +245,6 @@ namespace TaleWorlds.CampaignSystem
     {
         private readonly List<(object owner, Action action)> _listeners = new List<(object, Action)>();
         public void AddNonSerializedListener(object owner, Action action) => _listeners.Add((owner, action));
-        public void ClearListeners(object owner) => _listeners.RemoveAll(l => l.owner == owner);
         public void Invoke() { foreach (var l in _listeners.ToList()) l.action(); }
     }
 
@@ -257,7 +252,6 @@ namespace TaleWorlds.CampaignSystem
     {
         private readonly List<(object owner, Action<T> action)> _listeners = new List<(object, Action<T>)>();
         public void AddNonSerializedListener(object owner, Action<T> action) => _listeners.Add((owner, action));
-        public void ClearListeners(object owner) => _listeners.RemoveAll(l => l.owner == owner);
         public void Invoke(T arg) { foreach (var l in _listeners.ToList()) l.action(arg); }
     }
 

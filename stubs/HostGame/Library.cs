@@ -11,8 +11,6 @@ namespace TaleWorlds.Library
     {
         public float x, y;
         public Vec2(float x, float y) { this.x = x; this.y = y; }
-        public float X => x;
-        public float Y => y;
         public float Distance(Vec2 v) => (float)Math.Sqrt((x - v.x) * (x - v.x) + (y - v.y) * (y - v.y));
         public static Vec2 operator +(Vec2 a, Vec2 b) => new Vec2(a.x + b.x, a.y + b.y);
         public static Vec2 operator /(Vec2 a, float f) => new Vec2(a.x / f, a.y / f);
@@ -84,13 +82,11 @@ namespace TaleWorlds.Library
     /// </summary>
     public static class HostUi
     {
-        public static readonly List<string> Messages = new List<string>();
         public static object OpenInquiry { get; private set; }
         public static event Action<string> Printed;
 
         public static void Message(string text)
         {
-            Messages.Add(text);
             Printed?.Invoke(text);
         }
 
@@ -112,7 +108,7 @@ namespace TaleWorlds.Library
             Show(next);
         }
 
-        public static void Clear() { OpenInquiry = null; Queue.Clear(); Messages.Clear(); }
+        public static void Clear() { OpenInquiry = null; Queue.Clear(); }
     }
 
     public class ViewModel : INotifyPropertyChanged
@@ -120,9 +116,6 @@ namespace TaleWorlds.Library
         public event PropertyChangedEventHandler PropertyChanged;
         protected void OnPropertyChangedWithValue<T>(T value, string propertyName)
             => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-        protected void OnPropertyChanged(string propertyName)
-            => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-        public virtual void OnFinalize() { }
     }
 
     [AttributeUsage(AttributeTargets.Property)]

@@ -49,7 +49,6 @@ namespace TaleWorlds.CampaignSystem.Party
         public enum NavigationType { None, Default, Naval, All }
 
         public static MBReadOnlyList<MobileParty> All => new MBReadOnlyList<MobileParty>(Campaign.Current?.Parties ?? new List<MobileParty>());
-        public static MobileParty MainParty => Campaign.Current?.Parties.FirstOrDefault(p => p.IsMainParty);
 
         public MobileParty() { Party = new PartyBase(this); }
 

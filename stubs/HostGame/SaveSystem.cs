@@ -127,7 +127,6 @@ namespace TaleWorlds.SaveSystem
         private readonly SaveableTypes _types;
         public XElement Element { get; }
         public bool IsSaving { get; }
-        public bool IsLoading => !IsSaving;
 
         public SaveDataStore(SaveableTypes types, XElement element, bool saving)
         {

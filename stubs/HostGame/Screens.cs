@@ -40,7 +40,6 @@ namespace TaleWorlds.ScreenSystem
         {
             MouseVisibility = isMouseVisible; Mask = mask;
         }
-        public void ResetInputRestrictions() => Mask = InputUsageMask.Invalid;
     }
 
     public class ScreenLayer
@@ -55,7 +54,11 @@ namespace TaleWorlds.ScreenSystem
     public class ScreenBase
     {
         public readonly List<ScreenLayer> Layers = new List<ScreenLayer>();
-        public void AddLayer(ScreenLayer layer) { if (!Layers.Contains(layer)) Layers.Add(layer); }
+        public void AddLayer(ScreenLayer layer)
+        {
+            if (!Layers.Contains(layer)) Layers.Add(layer);
+            if (layer.IsFocusLayer) ScreenManager.FocusedLayer = layer;
+        }
         public void RemoveLayer(ScreenLayer layer)
         {
             if (Layers.Remove(layer) && layer is TaleWorlds.Engine.GauntletUI.GauntletLayer g) g.Movie?.Release();
@@ -67,10 +70,9 @@ namespace TaleWorlds.ScreenSystem
     {
         private static readonly List<ScreenBase> Stack = new List<ScreenBase>();
         public static ScreenBase TopScreen => Stack.Count > 0 ? Stack[Stack.Count - 1] : null;
-        public static ScreenLayer FocusedLayer { get; private set; }
+        public static ScreenLayer FocusedLayer { get; internal set; }
         public static void PushScreen(ScreenBase screen) => Stack.Add(screen);
         public static void Clear() { Stack.Clear(); FocusedLayer = null; }
-        public static void TrySetFocus(ScreenLayer layer) => FocusedLayer = layer;
         public static void TryLoseFocus(ScreenLayer layer) { if (FocusedLayer == layer) FocusedLayer = null; }
     }
 }
@@ -80,9 +82,8 @@ namespace TaleWorlds.TwoDimension
     public class SpriteCategory
     {
         public string Name { get; }
-        public bool IsLoaded { get; private set; } = true;
         public SpriteCategory(string name) { Name = name; }
-        public void Unload() => IsLoaded = false;
+        public void Unload() { }
     }
 }
 

@@ -54,7 +54,6 @@ namespace TaleWorlds.CampaignSystem.Settlements
         public bool IsTown => Town != null && !Town.IsCastle;
         public bool IsCastle => Town != null && Town.IsCastle;
         public bool IsVillage => Village != null;
-        public bool IsFortification => Town != null;
 
         public MBReadOnlyList<Village> BoundVillages => new MBReadOnlyList<Village>(
             Campaign.Current.Settlements.Where(s => s.Village?.Bound == this).Select(s => s.Village));

@@ -85,7 +85,6 @@ namespace HostLauncher
             ScreenManager.Clear();
             _shownMovie = null;
             var campaign = WorldFile.Read(world);
-            campaign.IsLoadedGame = savedBehaviors != null;
             Campaign.Current = campaign;
             var game = new Game(campaign);
             Game.Current = game;
