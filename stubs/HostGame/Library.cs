@@ -85,10 +85,7 @@ namespace TaleWorlds.Library
         public static object OpenInquiry { get; private set; }
         public static event Action<string> Printed;
 
-        public static void Message(string text)
-        {
-            Printed?.Invoke(text);
-        }
+        public static void Message(string text) => Printed?.Invoke(text);
 
         public static void Show(object inquiry)
         {
