@@ -47,6 +47,7 @@ namespace CalradiaRoundtable.Core
             bool isDefendingChallenger = topClan != null && clan.StringId == topClan.StringId;
             // Clans holding five or more fiefs never bid, including the top clan.
             if (count >= 5) return;
+            if (clan == Clan.PlayerClan) return; // 玩家家族不由 AI 代为出价
 
             if (!isDefendingChallenger && topClan?.Leader != null)
             {

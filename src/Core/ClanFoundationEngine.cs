@@ -364,8 +364,8 @@ namespace CalradiaRoundtable.Core
 
         // ---- 名字 ------------------------------------------------------------------
 
-        /// <summary>新族以领族者命名：「{族长}家族」。</summary>
-        private static TextObject ClanNameFor(Hero leader) => new TextObject(NameText(leader) + "家族");
+        /// <summary>新族以领族者命名：「{族长}家族」（English: "House {leader}"）。</summary>
+        private static TextObject ClanNameFor(Hero leader) => new TextObject(Localizer.Pick(NameText(leader) + "家族", "House " + NameText(leader)));
 
         private static bool IsBlank(TextObject text) => text == null || string.IsNullOrWhiteSpace(text.ToString());
 

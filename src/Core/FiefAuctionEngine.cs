@@ -1250,6 +1250,8 @@ namespace CalradiaRoundtable.Core
             // without checking the winner's current gold again.
             if (auction.CurrentBid > 0)
                 winner.Leader.ChangeHeroGold(-auction.CurrentBid); // 落槌时扣标款
+            if (auction.CurrentBid > 0 && V2Enabled)
+                kingdom?.RulingClan?.Leader?.ChangeHeroGold(auction.CurrentBid); // 五日拍卖：标款入君主私库
             auction.Finalized = true;
 
             ApplyFiefAuctionConsequences(kingdom, state, auction, winner);

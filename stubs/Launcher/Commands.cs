@@ -63,7 +63,7 @@ namespace HostLauncher
                     case "day": Days(a.Length > 1 ? int.Parse(a[1]) : 1); return true;
                     case "frame": Frames(a.Length > 1 ? int.Parse(a[1]) : 1); return true;
                     case "log": Log(a); return true;
-                    case "talk": Talk(H(a[1])); return true;
+                    case "talk": if (!InputHeld()) Talk(H(a[1])); return true;
                     case "say": Say(int.Parse(a[1])); break;
                     case "yes": case "no": case "pick": case "text": case "ok": Answer(a); break;
                     case "click":
@@ -83,7 +83,7 @@ namespace HostLauncher
                     case "settings": Settings(); return true;
                     case "set": Set(a[1], string.Join(" ", a.Skip(2))); break;
                     case "save": Save(a[1]); Out.WriteLine("saved " + a[1]); return true;
-                    case "load": Load(a[1]); Out.WriteLine("loaded " + a[1]); return true;
+                    case "load": if (!InputHeld()) { Load(a[1]); Out.WriteLine("loaded " + a[1]); } return true;
                     case "model": Out.WriteLine(Model(a)); return true;
                     default: Out.WriteLine("unknown command; try help"); return true;
                 }

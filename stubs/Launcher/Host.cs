@@ -115,6 +115,14 @@ namespace HostLauncher
 
         public bool Paused => Campaign.TimeControlMode == CampaignTimeControlMode.Stop || HostUi.OpenInquiry != null;
 
+        /// <summary>As in the host game, an open screen or inquiry holds the input: no conversation or load starts.</summary>
+        public bool InputHeld()
+        {
+            if (TopMovie == null && HostUi.OpenInquiry == null) return false;
+            Out.WriteLine("(the input is held: answer or close the open screen first)");
+            return true;
+        }
+
         /// <summary>Runs n days; time stops while a screen or inquiry waits for the player.</summary>
         public int Days(int n)
         {

@@ -53,8 +53,11 @@ namespace CalradiaRoundtable.Tests
             Assert.Equal(50500, play.Hero("h_mira").Gold);
             Assert.Equal(play.Hero("h_mira").Clan, Fief("castle_wm_keep").OwnerClan);
             Assert.Equal(2, ClanFoundationEngine.SourceOwnFiefs(play.Clan("clan_player")).Count);
+            Assert.Equal("Mira家族", play.Hero("h_mira").Clan.Name.ToString());
 
+            play.Run("set ModLanguage English");
             Assert.True(ClanFoundationEngine.Found(vlandia, fief, Fief("castle_wm_harlow"), false));
+            Assert.Equal("House Ned", play.Hero("h_ned").Clan.Name.ToString());
             Assert.Equal(90000, play.Hero("h_bertram").Gold);
             Assert.Equal(400, play.Hero("h_ned").Gold);
             Assert.Equal(play.Hero("h_ned").Clan, Fief("castle_wm_harlow").OwnerClan);

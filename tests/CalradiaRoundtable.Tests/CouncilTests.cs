@@ -29,7 +29,7 @@ namespace CalradiaRoundtable.Tests
             Assert.InRange(play.Clan("clan_nh_crown").Influence, 400, 500);
             Assert.Equal(1, State(play, "battania").CouncilDay);
 
-            play.Run("click ExecuteSelect2", "click ExecutePrimary", "click ExecuteCancel", "click ExecuteChoice0", "click ExecutePrimary");
+            play.Run("ok", "click ExecuteSelect2", "click ExecutePrimary", "click ExecuteCancel", "click ExecuteChoice0", "click ExecutePrimary");
             Assert.InRange(play.Clan("clan_player").Influence, 300, 390);
 
             Assert.Contains("== screen M2CouncilSelect", play.Run("talk h_aldric", "say 1", "click ExecuteChoice0", "click ExecutePrimary"));

@@ -81,6 +81,14 @@ namespace CalradiaRoundtable.Tests
         [Fact]
         public void AnOpenAuctionTakesTheBidOfThePlayerWhoBorrowedAndTheLoanIsRepaidBySeason()
         {
+            using (var top = new Play("ruler.xml"))
+            {
+                top.Run("war vlandia sturgia", "battle p_player p_ulf", "day 1", "ok", "click ExecuteAbstain",
+                    "capture castle_nh_ridge clan_player", "day 4", "click ExecuteChoice1", "click ExecutePrimary");
+                Assert.DoesNotContain("（House Rowan）", top.Run("day 1"));
+                top.Run("click ExecuteCancel", "day 3");
+                Assert.NotEqual("clan_player", Fief.Owner());
+            }
             using var play = Fief.Captured("ruler.xml");
             play.Run("day 3", "click ExecuteChoice1", "click ExecutePrimary");
             Assert.Contains("当前最高 2700（House Harlow）", play.Run("day 1"));
@@ -104,10 +112,13 @@ namespace CalradiaRoundtable.Tests
             play.Run(Fief.Type("000"));
             Assert.Contains("House Harlow 愿出 1215 第纳尔请你退出角逐", play.Run("day 2"));
             Assert.Contains("[分封·开价] 「Ridgewatch」评估价 1800｜House Harlow", play.Log());
+            int purse = play.Clan("clan_wm_vance").Gold;
             play.Run("click ExecuteChoice0", "click ExecuteChoice1", "click ExecutePrimary", "day 1");
+            int daily = play.Clan("clan_wm_vance").Gold - purse;
             Assert.Equal("clan_wm_vance", Fief.Owner());
             play.Run("day 1");
             Assert.Equal("clan_player", Fief.Owner());
+            Assert.Equal(purse + 2 * daily + 1000, play.Clan("clan_wm_vance").Gold);
             Assert.Contains("「Ridgewatch」由 House Rowan 以 1000 第纳尔拍得", play.Log());
         }
 

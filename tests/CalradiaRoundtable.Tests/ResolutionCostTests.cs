@@ -43,7 +43,8 @@ namespace CalradiaRoundtable.Tests
             Assert.True(shown.Success, keypad);
             float influence = clan.Influence;
             int gold = clan.Leader.Gold;
-            play.Run("click ExecutePrimary", "click ExecuteChoice1", "click ExecutePrimary");
+            Assert.Single(Regex.Matches(play.Run("click ExecutePrimary"), "✓"));
+            play.Run("click ExecuteChoice1", "click ExecutePrimary");
             Assert.Equal(L.Expedition, state.CurrentResolution.Level);
             Assert.Equal(int.Parse(shown.Groups[1].Value), influence - clan.Influence);
             Assert.Equal(int.Parse(shown.Groups[2].Value), gold - clan.Leader.Gold);

@@ -150,7 +150,7 @@ namespace CalradiaRoundtable.UI.Gauntlet
             {
                 _req = req;
                 _selected.Clear();
-                if (req.Items != null) foreach (var it in req.Items) if (it.InitiallySelected) _selected.Add(it.Id);
+                if (req.Items != null) foreach (var it in req.Items) if (it.InitiallySelected && (req.MultiSelect || _selected.Count == 0)) _selected.Add(it.Id);
                 _detailId = null;
                 _page = 0;
 
