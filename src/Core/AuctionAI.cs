@@ -72,7 +72,8 @@ namespace CalradiaRoundtable.Core
                 if (gold < basePrice)
                 {
                     int loan = basePrice - gold;
-                    if (FiefAuctionEngine.ApplyFiefLoan(state, clan, auction, loan))
+                    // Borrows only when a bid at base would still beat the current bid.
+                    if (basePrice > auction.CurrentBid && FiefAuctionEngine.ApplyFiefLoan(state, clan, auction, loan))
                         Bid(auction, clan, basePrice);
                     return;
                 }

@@ -84,13 +84,18 @@ namespace CalradiaRoundtable.Core
 
         /// <summary>
         /// Replaces every motion, dropping null entries. A null list leaves the registry empty.
+        /// The counter moves past the highest loaded id, so new ids do not repeat loaded ones.
         /// </summary>
         public static void ApplySnapshot(List<ClanMotionRecord> list)
         {
             Motions.Clear();
             if (list != null)
                 foreach (ClanMotionRecord m in list)
-                    if (m != null) Motions.Add(m);
+                    if (m != null)
+                    {
+                        Motions.Add(m);
+                        if (int.TryParse(m.Id?.Substring(m.Id.LastIndexOf('_') + 1), out int n) && n > _seq) _seq = n;
+                    }
         }
 
         public static void Clear()

@@ -64,9 +64,9 @@ namespace CalradiaRoundtable.Core
             Settlement targetSettlement = null, Kingdom targetKingdom = null,
             List<Clan> lobbiedClans = null)
         {
-            // An offensive level needs an enemy target. Without one, the player's choice is
-            // quietly downgraded to Build.
-            if (!IsFeasible(kingdom, state, level))
+            // An offensive level needs a target. Without one chosen or an enemy to name, the
+            // player's choice is quietly downgraded to Build.
+            if (targetSettlement == null && targetKingdom == null && !IsFeasible(kingdom, state, level))
                 level = MobilizationLevel.Build;
 
             var resolution = new StrategicResolution { Level = level };

@@ -149,13 +149,14 @@ namespace CalradiaRoundtable.Core
         {
             if (kingdom?.RulingClan?.Leader == null || state?.ActiveAuctions == null) return;
             var crown = kingdom.RulingClan;
-            foreach (var auction in state.ActiveAuctions.Values)
+            foreach (var auction in state.ActiveAuctions.Values.ToList())
             {
                 if (auction == null || auction.Finalized) continue;
                 var settlement = FindSettlement(auction.SettlementId);
-                // Any holder other than the crown is reverted, while the record is open, each time
-                // this runs.
+                // Any holder of this kingdom other than the crown is reverted, while the record is
+                // open, each time this runs. A fief another realm now holds is lost: its record is dropped.
                 if (settlement == null || settlement.OwnerClan == crown) continue;
+                if (settlement.OwnerClan?.Kingdom != kingdom) { state.ActiveAuctions.Remove(settlement.StringId); continue; }
                 var heldBy = settlement.OwnerClan;
                 try
                 {
@@ -378,6 +379,8 @@ namespace CalradiaRoundtable.Core
                         RoundtableDiagnostics.Log($"[分封] 「{auction.SettlementName}」论功行赏无合格受赏者（战功前列均不忠越线），改由王室暂持");
                     }
                     else GrantFree(kingdom, state, auction, target);
+                    // 未能落定（如易主失败）：改由王室暂持，申领期后再裁决
+                    if (!auction.Finalized) auction.GrantMode = FiefGrantMode.KeepByRuler;
                     break;
                 }
                 case FiefGrantMode.Auction:
@@ -792,12 +795,16 @@ namespace CalradiaRoundtable.Core
             StartContest(kingdom, auction);
 
             var player = Clan.PlayerClan;
-            var contestants = auction.Contestants.Where(c => !c.Withdrawn).ToList();
+            var ruler = kingdom.RulingClan;
+            // Ranked as GrantToBest ranks them, weight plus twice the relation with the ruler, so
+            // the clan the others yield to is the one the grant goes to.
+            var contestants = auction.Contestants.Where(c => !c.Withdrawn)
+                .OrderByDescending(c => c.Weight + (ruler.Leader != null && FindClan(c.ClanId)?.Leader != null
+                    ? FindClan(c.ClanId).Leader.GetRelation(ruler.Leader) * 2f : 0f))
+                .ToList();
             if (contestants.Count > 1)
             {
-                // contestants[0] is whoever comes first in the stored list. When StartContest has
-                // just rebuilt the list, that is the highest weight. When sealed bids stopped the
-                // rebuild, it is the insertion order from EnsureContestant.
+                // contestants[0] is the best-ranked active contestant.
                 var topRank = FindClan(contestants[0].ClanId);
                 foreach (var participant in contestants.Skip(1).ToList())
                 {
@@ -826,11 +833,10 @@ namespace CalradiaRoundtable.Core
                         continue;
                     }
                     if (!RoundtableEngine.AreRivals(candidate, topRank) && participant.BuyoutPrice > 0
-                        && CanAfford(topRank, participant.BuyoutPrice))
+                        && topRank != player && CanAfford(topRank, participant.BuyoutPrice)) // 玩家的钱不由 AI 代付
                     {
                         // The buyout transfers gold between the two leaders immediately, before
-                        // GrantToBest picks the winner. The payer is not guaranteed to be the one
-                        // who receives the fief.
+                        // GrantToBest picks the winner.
                         topRank.Leader.ChangeHeroGold(-participant.BuyoutPrice);
                         candidate.Leader.ChangeHeroGold(participant.BuyoutPrice);
                         participant.Withdrawn = true;

@@ -902,6 +902,7 @@ namespace CalradiaRoundtable.Core
         internal static void ClearStates()
         {
             States = new Dictionary<string, KingdomState>();
+            _councilSeq = 0;
             // The war tracker is reset together with the states.
             RoundtableWarTracker.Reset();
         }

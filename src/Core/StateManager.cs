@@ -296,7 +296,7 @@ namespace CalradiaRoundtable.Core
             {
                 Settlement tgt = GetEnemySettlement(enemy, clan);   // 偏向宿敌的聚落
                 target = tgt;
-                type = tgt.SettlementComponent is Village
+                type = tgt?.SettlementComponent is Village
                     ? PrivateActionType.Plunder : PrivateActionType.Siege;
             }
             else
@@ -338,9 +338,10 @@ namespace CalradiaRoundtable.Core
         private static Settlement GetEnemySettlement(Kingdom enemy, Clan attacker = null)
         {
             if (enemy == null) return null;
-            // The settlement list for an enemy is built on the first request and reused by every
-            // later call for that StringId.
-            if (!EnemySettlementCache.TryGetValue(enemy.StringId, out var list))
+            // The settlement list for an enemy is built on the first request and reused until it
+            // is empty or one of its settlements has left that enemy (or belongs to an older game).
+            if (!EnemySettlementCache.TryGetValue(enemy.StringId, out var list)
+                || list.Count == 0 || list.Any(s => s.OwnerClan?.Kingdom != enemy))
             {
                 list = Settlement.All.Where(s => s.OwnerClan?.Kingdom == enemy).ToList();
                 EnemySettlementCache[enemy.StringId] = list;

@@ -304,7 +304,7 @@ namespace CalradiaRoundtable.UI
                         var id = ids?.Count > 0 ? ids[0] : null;
                         // Land track: the fief the source clan offered is granted and
                         // costPaidInGold is false, so no gold is charged.
-                        if (id == "split_yes") DecideApprove(kingdom, _motion.OfferedSettlementId, false);
+                        if (id == "split_yes") DecideApprove(kingdom, _motion?.OfferedSettlementId, false);
                         else if (id == "split_no") _stage = 3;
                         else Reset();
                     },
@@ -324,7 +324,7 @@ namespace CalradiaRoundtable.UI
                     {
                         _showing = false;
                         var id = sel?.Count > 0 ? sel[0].Identifier as string : null;
-                        if (id == "split_yes") DecideApprove(kingdom, _motion.OfferedSettlementId, false);
+                        if (id == "split_yes") DecideApprove(kingdom, _motion?.OfferedSettlementId, false);
                         else if (id == "split_no") _stage = 3;
                         else Reset();
                     }, sel => Reset(), "", false), true, false);

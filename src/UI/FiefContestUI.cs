@@ -298,6 +298,10 @@ namespace CalradiaRoundtable.UI
         {
             Clan playerClan = Clan.PlayerClan;
             auction.PlayerRequestAsked = true;
+            // The offer's payer is the one shown, found before any buy in this confirm withdraws it.
+            Clan offerer = backroom
+                ? BackroomBuyer(auction)
+                : FindClan(auction.Contestants.FirstOrDefault(c => !c.Withdrawn)?.ClanId);
             if (ids != null)
             {
                 foreach (string id in ids)
@@ -315,11 +319,7 @@ namespace CalradiaRoundtable.UI
                         {
                             continue;
                         }
-                        // Recomputed from current state, so withdrawals made earlier in this loop
-                        // can change which clan is found.
-                        Clan buyer = backroom
-                            ? BackroomBuyer(auction)
-                            : FindClan(auction.Contestants.FirstOrDefault(c => !c.Withdrawn)?.ClanId);
+                        Clan buyer = offerer;
                         if (buyer?.Leader == null)
                         {
                             break;

@@ -120,6 +120,7 @@ namespace CalradiaRoundtable.UI
                         // Clears _showing before storing the choice, so the next ProcessPending
                         // opens the action picker for it.
                         _showing = false;
+                        if (_pendingKingdom != kingdom) return; // 期间已改请他国：此选择作废，下一轮为新王国重开
                         // M2 items carry only the StringId, so the settlement is looked up again.
                         // If none matches, the flow ends.
                         var chosen = Settlement.All.FirstOrDefault(x => x.StringId == ids[0]);
@@ -154,6 +155,7 @@ namespace CalradiaRoundtable.UI
                 sel =>
                 {
                     _showing = false;
+                    if (_pendingKingdom != kingdom) return; // 期间已改请他国：此选择作废，下一轮为新王国重开
                     // Anything other than a Settlement, or an empty selection, ends the flow.
                     if (sel != null && sel.Count > 0 && sel[0].Identifier is Settlement chosen)
                     {

@@ -440,8 +440,9 @@ namespace CalradiaRoundtable.UI
             sb.AppendLine(Localizer.Get("lobby_native_hint"));
 
             // The minimum of 0 lets the player confirm with nothing selected, which behaves like
-            // skipping.
-            MBInformationManager.ShowMultiSelectionInquiry(new MultiSelectionInquiryData(
+            // skipping. Deferred like the other follow-up dialogs, as this runs inside the
+            // proposal dialog's callback.
+            ShowInquiryNextFrame(() => MBInformationManager.ShowMultiSelectionInquiry(new MultiSelectionInquiryData(
                 Localizer.Get("lobby_title"),
                 sb.ToString(),
                 elements,
@@ -449,7 +450,7 @@ namespace CalradiaRoundtable.UI
                 Localizer.Get("lobby_confirm"), Localizer.Get("lobby_skip"),
                 delegate(List<InquiryElement> sel) { ConfirmLobby(kingdom, state, playerClan, level, influenceCost, goldCost, opponents, isRuler, ToClanIds(sel)); },
                 delegate(List<InquiryElement> _) { ShowCostConfirmation(kingdom, state, playerClan, level, influenceCost, goldCost, opponents, isRuler); },
-                "", false), true);
+                "", false), true));
         }
 
         private static List<string> ToClanIds(List<InquiryElement>? selected)

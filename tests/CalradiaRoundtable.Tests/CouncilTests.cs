@@ -50,6 +50,13 @@ namespace CalradiaRoundtable.Tests
             var res = State(play, "vlandia").CurrentResolution;
             Assert.Equal((MobilizationLevel.Expedition, "town_nh_port"), (res.Level, res.TargetSettlement.StringId));
             Assert.Equal(gold - 10000, play.Hero("h_player").Gold);
+
+            // Peace made before the target is named: the target picked from every realm stands.
+            using var peace = new Play("ruler.xml");
+            peace.Run("set M2UiEnabled false", "set CouncilCutsceneEnabled false", "day", "no", "war vlandia sturgia", "day",
+                "pick 4", "no", "peace vlandia sturgia", "yes", "pick 2");
+            res = State(peace, "vlandia").CurrentResolution;
+            Assert.Equal((MobilizationLevel.Raid, "castle_gw_dunn"), (res.Level, res.TargetSettlement.StringId));
         }
 
         [Fact]

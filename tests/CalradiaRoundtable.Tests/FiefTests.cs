@@ -57,6 +57,17 @@ namespace CalradiaRoundtable.Tests
         }
 
         [Fact]
+        public void AFiefTheEnemyRetakesStaysTheirsAndARecaptureIsDistributedAnew()
+        {
+            using var play = Fief.Captured("sample.xml");
+            int from = play.Log().Length;
+            play.Run("capture castle_nh_ridge clan_nh_ulf", "day 2");
+            Assert.DoesNotContain("已拉回王室（House Aldric）", play.Log().Substring(from));
+            play.Run("capture castle_nh_ridge clan_wm_vance", "day 1");
+            Assert.Equal(("clan_wm_crown", FiefGrantMode.Undecided), (Fief.Owner(), Fief.Auction(play).GrantMode));
+        }
+
+        [Fact]
         public void TheCrownDecidesTheGrantByTheRulersTraitsOrAsksTheRulingPlayer()
         {
             using (var play = Fief.Captured("sample.xml"))
@@ -88,6 +99,13 @@ namespace CalradiaRoundtable.Tests
                 Assert.DoesNotContain("（House Rowan）", top.Run("day 1"));
                 top.Run("click ExecuteCancel", "day 3");
                 Assert.NotEqual("clan_player", Fief.Owner());
+            }
+            using (var outbid = Fief.Captured("ruler.xml", "gold h_bertram 1000", "relation h_aldric h_bertram -50"))
+            {
+                // Harlow, short of the base price and already outbid, takes no loan it cannot bid with.
+                outbid.Run("day 3", "click ExecuteChoice1", "click ExecutePrimary");
+                Assert.Contains("当前最高 2160（House Aldric）", outbid.Run("day 1"));
+                Assert.Empty(RoundtableEngine.GetState(outbid.Kingdom("vlandia")).ActiveLoans ?? new());
             }
             using var play = Fief.Captured("ruler.xml");
             play.Run("day 3", "click ExecuteChoice1", "click ExecutePrimary");
@@ -125,12 +143,40 @@ namespace CalradiaRoundtable.Tests
         [Fact]
         public void ThePlayerBuysOutTheRivalsContestingAFiefTheRulerKept()
         {
-            using var play = Fief.Captured("ruler.xml");
-            play.Run("day 3", "click ExecuteChoice0", "click ExecutePrimary", "ruler vlandia clan_wm_crown");
-            Assert.Contains("接受 House Harlow 的 1080 第纳尔并退出", play.Run("day 10"));
-            play.Run("click ExecuteChoice0", "click ExecuteChoice1", "click ExecuteChoice2", "click ExecutePrimary");
-            Assert.Equal("clan_player", Fief.Owner());
-            Assert.Contains("你以 1080 第纳尔收买 The Grey Company", play.Log());
+            Play Kept(params string[] then)
+            {
+                var play = Fief.Captured("ruler.xml");
+                play.Run("day 3", "click ExecuteChoice0", "click ExecutePrimary", "ruler vlandia clan_wm_crown");
+                play.Run(then);
+                Assert.Contains("接受 House Harlow 的 1080 第纳尔并退出", play.Run("day 10"));
+                return play;
+            }
+            using (var play = Kept())
+            {
+                play.Run("click ExecuteChoice0", "click ExecuteChoice1", "click ExecuteChoice2", "click ExecutePrimary");
+                Assert.Equal("clan_player", Fief.Owner());
+                Assert.Contains("你以 1080 第纳尔收买 The Grey Company", play.Log());
+            }
+            using (var play = Kept())
+            {
+                // Buying out the leader and taking its offer: the leader shown pays, not whoever leads after.
+                play.Run("click ExecuteChoice0", "click ExecuteChoice3", "click ExecutePrimary");
+                Assert.Contains("你接受了 House Harlow 的 1080 第纳尔", play.Log());
+            }
+            using (var play = Kept())
+            {
+                // The player left leading after one buyout pays for no other.
+                int gold = play.Clan("clan_player").Gold;
+                play.Run("click ExecuteChoice0", "click ExecutePrimary");
+                Assert.Equal(gold - 1080, play.Clan("clan_player").Gold);
+            }
+            using (var play = Kept("relation h_aldric h_player 100", "relation h_aldric h_bertram -100"))
+            {
+                // The ruler's favour ranks the player first, so Harlow buys no one out for a fief it can't win.
+                int gold = play.Clan("clan_wm_harlow").Gold;
+                play.Run("click ExecuteCancel");
+                Assert.Equal(("clan_player", gold), (Fief.Owner(), play.Clan("clan_wm_harlow").Gold));
+            }
         }
 
         [Fact]

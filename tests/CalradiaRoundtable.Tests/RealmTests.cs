@@ -31,6 +31,17 @@ namespace CalradiaRoundtable.Tests
         }
 
         [Fact]
+        public void PrivateSiegesTargetWhatTheEnemyStillHolds()
+        {
+            using var play = new Play("sample.xml", CouncilTests.NoPlayerRealm);
+            Play.Settings.VerboseLogging = true;
+            play.Run("war vlandia sturgia", "day 1", "capture town_nh_capital clan_wm_crown");
+            int from = play.Log().Length;
+            play.Run("day 30");
+            Assert.Contains("[私人行为] Westmarch 的 House Vance → Siege（目标 Icemouth）", play.Log().Substring(from));
+        }
+
+        [Fact]
         public void TreasonWarnsAtTheThresholdScaledBySpiritAndConfiscatesAtEight()
         {
             using var play = new Play("sample.xml", CouncilTests.NoPlayerRealm);

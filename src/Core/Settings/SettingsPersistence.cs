@@ -67,9 +67,8 @@ namespace CalradiaRoundtable.Core.Settings
             var inst = GlobalSettings<RoundtableSettings>.Instance;
             if (inst == null) return;
             var now = Snapshot(inst);
-            if (!DictEquals(now, _snapshot))
+            if (!DictEquals(now, _snapshot) && Save(inst))
             {
-                Save(inst);
                 _snapshot = now;
             }
         }
@@ -113,7 +112,7 @@ namespace CalradiaRoundtable.Core.Settings
             return true; // 语言下拉固定处理，未知值忽略
         }
 
-        private static void Save(RoundtableSettings inst)
+        private static bool Save(RoundtableSettings inst)
         {
             try
             {
@@ -128,8 +127,9 @@ namespace CalradiaRoundtable.Core.Settings
                 // The whole file is rewritten from the class's properties. Keys that no longer
                 // exist as properties are dropped.
                 File.WriteAllLines(FilePath, lines);
+                return true;
             }
-            catch { } // 落盘失败不影响本次会话，下次再试
+            catch { return false; } // 落盘失败不影响本次会话，下次再试
         }
 
         // Dropdown → 当前选中项的纯文本；其它值原样返回。
