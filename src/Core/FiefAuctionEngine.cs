@@ -100,7 +100,7 @@ namespace CalradiaRoundtable.Core
                 state.ActiveAuctions = new Dictionary<string, FiefAuctionState>();
             // One record per settlement. A second capture report while a record is open is
             // ignored.
-            if (state.ActiveAuctions.ContainsKey(settlement.StringId)) return;
+            if (state.ActiveAuctions.TryGetValue(settlement.StringId, out var open) && !open.Finalized) return;
 
             var ruling = kingdom.RulingClan;
             // Taking ownership first puts the fief under the crown, so later grants move it from

@@ -65,6 +65,9 @@ namespace CalradiaRoundtable.Tests
             Assert.DoesNotContain("已拉回王室（House Aldric）", play.Log().Substring(from));
             play.Run("capture castle_nh_ridge clan_wm_vance", "day 1");
             Assert.Equal(("clan_wm_crown", FiefGrantMode.Undecided), (Fief.Owner(), Fief.Auction(play).GrantMode));
+            // Once granted, lost and taken again, it comes back to the crown for a new distribution.
+            play.Run("day 3", "capture castle_nh_ridge clan_nh_ulf", "day 1", "capture castle_nh_ridge clan_wm_harlow", "day 1");
+            Assert.Equal("clan_wm_crown", Fief.Owner());
         }
 
         [Fact]
