@@ -796,11 +796,10 @@ namespace CalradiaRoundtable.Core
 
             var player = Clan.PlayerClan;
             var ruler = kingdom.RulingClan;
-            // Ranked as GrantToBest ranks them, weight plus twice the relation with the ruler, so
-            // the clan the others yield to is the one the grant goes to.
+            // Ranked by GrantRank, as GrantToBest ranks them, so the clan the others yield to is
+            // the one the grant goes to.
             var contestants = auction.Contestants.Where(c => !c.Withdrawn)
-                .OrderByDescending(c => c.Weight + (ruler.Leader != null && FindClan(c.ClanId)?.Leader != null
-                    ? FindClan(c.ClanId).Leader.GetRelation(ruler.Leader) * 2f : 0f))
+                .OrderByDescending(c => GrantRank(c.Weight, FindClan(c.ClanId), ruler))
                 .ToList();
             if (contestants.Count > 1)
             {
@@ -1023,8 +1022,7 @@ namespace CalradiaRoundtable.Core
                 .Where(c => !c.Withdrawn)
                 .Select(c => new { Contestant = c, Clan = FindClan(c.ClanId) })
                 .Where(x => x.Clan?.Leader != null && !StateManager.IsDisloyalToClaim(state, x.Clan)) // ⑥ 不忠越线剔除
-                .OrderByDescending(x => x.Contestant.Weight
-                    + (ruler?.Leader != null ? x.Clan.Leader.GetRelation(ruler.Leader) * 2f : 0f))
+                .OrderByDescending(x => GrantRank(x.Contestant.Weight, x.Clan, ruler))
                 .FirstOrDefault();
 
             Clan winner = best?.Clan;
@@ -1038,6 +1036,10 @@ namespace CalradiaRoundtable.Core
             }
             GrantFree(kingdom, state, auction, winner, Localizer.Get("grant_reason_contest_win"));
         }
+
+        /// <summary>受封排位：权重 + 与君主关系 ×2。GrantToBest 与 ResolveContest 共用。</summary>
+        private static float GrantRank(float weight, Clan clan, Clan ruler)
+            => weight + (ruler?.Leader != null && clan?.Leader != null ? clan.Leader.GetRelation(ruler.Leader) * 2f : 0f);
 
         /// <summary>君主暂持且已过申领等待期时，封臣可申领。</summary>
         public static bool IsRequestOpen(FiefAuctionState auction)

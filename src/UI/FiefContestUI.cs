@@ -214,7 +214,7 @@ namespace CalradiaRoundtable.UI
                     PrimaryLabel = Localizer.Get("fief_contest_confirm"),
                     CancelLabel = Localizer.Get("fief_contest_skip"),
                     LogTag = "[分封]",
-                    OnConfirm = ids => OnConfirm(kingdom, state, auction, ids, backroom),
+                    OnConfirm = ids => OnConfirm(kingdom, state, auction, ids, offerer),
                     OnCancel = () =>
                     {
                         // Skipping still resolves, so the award always moves on whichever button
@@ -260,7 +260,7 @@ namespace CalradiaRoundtable.UI
                 elements.Count,
                 Localizer.Get("fief_contest_confirm"),
                 Localizer.Get("fief_contest_skip"),
-                selected => OnConfirm(kingdom, state, auction, ToEncodedIds(selected), backroom),
+                selected => OnConfirm(kingdom, state, auction, ToEncodedIds(selected), offerer),
                 selected =>
                 {
                     auction.PlayerRequestAsked = true;
@@ -294,14 +294,11 @@ namespace CalradiaRoundtable.UI
             return ids;
         }
 
-        private static void OnConfirm(Kingdom kingdom, KingdomState state, FiefAuctionState auction, List<string> ids, bool backroom = false)
+        /// <summary>buyer is the offerer the screen showed, so a buy earlier in this confirm does not change who pays.</summary>
+        private static void OnConfirm(Kingdom kingdom, KingdomState state, FiefAuctionState auction, List<string> ids, Clan buyer)
         {
             Clan playerClan = Clan.PlayerClan;
             auction.PlayerRequestAsked = true;
-            // The offer's payer is the one shown, found before any buy in this confirm withdraws it.
-            Clan offerer = backroom
-                ? BackroomBuyer(auction)
-                : FindClan(auction.Contestants.FirstOrDefault(c => !c.Withdrawn)?.ClanId);
             if (ids != null)
             {
                 foreach (string id in ids)
@@ -319,7 +316,6 @@ namespace CalradiaRoundtable.UI
                         {
                             continue;
                         }
-                        Clan buyer = offerer;
                         if (buyer?.Leader == null)
                         {
                             break;
