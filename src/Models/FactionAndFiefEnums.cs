@@ -20,7 +20,7 @@ namespace CalradiaRoundtable.Models
         KeepByRuler = 3
     }
 
-    /// <summary>分封角逐重构：拍卖七态状态机。</summary>
+    /// <summary>拍卖七态状态机。</summary>
     public enum FiefAuctionPhase
     {
         /// <summary>
