@@ -29,11 +29,11 @@ namespace CalradiaRoundtable.HarmonyPatches
                 if (__0.IsMainParty) return;
                 var state = PatchHelpers.GetResolution(__0.MapFaction as Kingdom);
                 if (state?.TargetKingdom == null) return;
-                string attackerK = state.TargetKingdom.StringId;
+                string targetKingdomId = state.TargetKingdom.StringId;
                 string victimMapFaction = __1.MapFaction?.StringId;
                 // A null victim faction never equals a target's StringId, so parties without a map
                 // faction are left alone.
-                if (attackerK != victimMapFaction) return;
+                if (targetKingdomId != victimMapFaction) return;
                 // Harass is excluded explicitly, whatever IsOffensive returns for it.
                 if (state.Level != MobilizationLevel.Harass)
                 {
