@@ -402,7 +402,7 @@ namespace CalradiaRoundtable.HarmonyPatches
         {
             // Depends on the enum's numeric order. Reordering MobilizationLevel changes which
             // levels count as offensive.
-            return (int)level >= 2;
+            return level >= MobilizationLevel.Harass;
         }
 
         /// <summary>
@@ -440,7 +440,7 @@ namespace CalradiaRoundtable.HarmonyPatches
         internal static bool IsRestrained(MobilizationLevel level)
         {
             // Relies on the enum member with value 0 as well as Defend.
-            return (int)level == 0 || level == MobilizationLevel.Defend;
+            return level == MobilizationLevel.Build || level == MobilizationLevel.Defend;
         }
     }
 }
