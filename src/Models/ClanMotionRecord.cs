@@ -21,7 +21,7 @@ namespace CalradiaRoundtable.Models
         /// Only Status 0 counts as pending here; no other status value is interpreted in this
         /// class.
         /// </summary>
-        public bool IsPending => Status == 0;
+        public bool IsPending => Status == ClanMotionStatus.Pending;
         /// <summary>
         /// False when SourceClanId is empty or no player clan exists, because a null player id
         /// never equals a non-empty id.
