@@ -394,8 +394,7 @@ namespace CalradiaRoundtable.HarmonyPatches
             // Any faction that is not a Kingdom yields null, and every patch then leaves its value
             // unchanged.
             if (!(faction is Kingdom k)) return null;
-            var st = RoundtableEngine.GetState(k);
-            return st?.CurrentResolution;
+            return RoundtableEngine.GetState(k)?.CurrentResolution;
         }
 
         internal static bool IsOffensive(MobilizationLevel level)
