@@ -612,17 +612,17 @@ namespace CalradiaRoundtable.Core
             }
 
             // On equal influence, the player leads the new faction.
-            Clan leader2 = player.Influence >= other.Influence ? player : other;
-            Clan secondary = leader2 == player ? other : player;
+            Clan leader = player.Influence >= other.Influence ? player : other;
+            Clan secondary = leader == player ? other : player;
             state.Factions.Add(new ClanFaction
             {
-                LeaderClanId = leader2.StringId,
-                MemberClanIds = new List<string> { leader2.StringId, secondary.StringId },
+                LeaderClanId = leader.StringId,
+                MemberClanIds = new List<string> { leader.StringId, secondary.StringId },
                 StartDay = CurrentDay
             });
-            RoundtableDiagnostics.LogError($"[派系] 玩家与 {other.Name} 结为新派系，以 {leader2.Name} 为首");
+            RoundtableDiagnostics.LogError($"[派系] 玩家与 {other.Name} 结为新派系，以 {leader.Name} 为首");
             RoundtableDiagnostics.Notify(Localizer.Get(
-                leader2 == player ? "notify_faction_player_form_self_leader" : "notify_faction_player_form_other_leader", other.Name));
+                leader == player ? "notify_faction_player_form_self_leader" : "notify_faction_player_form_other_leader", other.Name));
             return true;
         }
         public static float CalculateClanSupport(KingdomState state, Clan clan)
@@ -946,12 +946,12 @@ namespace CalradiaRoundtable.Core
             if (kingdom == null) return false;
             Clan playerClan = Clan.PlayerClan;
             if (playerClan == null) return false;
-            bool isFather = IsPlayerRuler(kingdom) || playerClan.Kingdom == kingdom;
+            bool inRealm = IsPlayerRuler(kingdom) || playerClan.Kingdom == kingdom;
             // With no settings instance, clan foundation is treated as off and mercenaries are
             // still allowed to propose.
-            if (!(MCM.Abstractions.Base.Global.GlobalSettings<RoundtableSettings>.Instance?.ClanFoundationEnabled ?? false)) return isFather;
+            if (!(MCM.Abstractions.Base.Global.GlobalSettings<RoundtableSettings>.Instance?.ClanFoundationEnabled ?? false)) return inRealm;
             // 佣兵不得作为提案方
-            return isFather && !playerClan.IsUnderMercenaryService;
+            return inRealm && !playerClan.IsUnderMercenaryService;
         }
         /// <summary>
         /// 和约否决查询：决议为大北伐且 target 即其矛头 → 和约被封锁（直至决议变更或战争结束）。
@@ -1183,8 +1183,8 @@ namespace CalradiaRoundtable.Core
             {
                 case RoundtableReason.WarOpened:
                 {
-                    Kingdom acutaeTarget = DraftGenerator.FindKingdom(state.PreferredTargetIds.FirstOrDefault());
-                    return Localizer.Get("reason_war_opened_foe", acutaeTarget.Name);
+                    Kingdom foe = DraftGenerator.FindKingdom(state.PreferredTargetIds.FirstOrDefault());
+                    return Localizer.Get("reason_war_opened_foe", foe.Name);
                 }
                 case RoundtableReason.TargetLost:
                     return Localizer.Get("reason_target_lost");
