@@ -476,8 +476,8 @@ namespace CalradiaRoundtable.Core
             // 关系不得为负，影响力与金钱须足以支付代价
             int relation = player.GetRelationWithClan(other);
             // A relation of exactly 0 is allowed.
-            if (relation < 0) return Localizer.Get("politics_block_pact_relation", other.Name, relation, 0);
-            if (player.Influence < RelationMax) return Localizer.Get("politics_block_pact_influence", PlayerPactInfluenceCost, (int)player.Influence);
+            if (relation < PlayerPactMinRelation) return Localizer.Get("politics_block_pact_relation", other.Name, relation, PlayerPactMinRelation);
+            if (player.Influence < PlayerPactInfluenceCost) return Localizer.Get("politics_block_pact_influence", PlayerPactInfluenceCost, (int)player.Influence);
             if (player.Gold < PlayerPactGoldCost) return Localizer.Get("politics_block_pact_gold", PlayerPactGoldCost, player.Gold);
             return null;
         }
