@@ -855,7 +855,7 @@ namespace CalradiaRoundtable.Core
         {
             Settlement best = null;
             float bestDist = float.MaxValue;
-            foreach (Settlement s in (List<Settlement>)Settlement.All)
+            foreach (Settlement s in Settlement.All)
             {
                 if (s == null) continue;
                 // Only towns and castles qualify. Settlements whose owning clan has no kingdom are
@@ -879,7 +879,7 @@ namespace CalradiaRoundtable.Core
             Settlement best = null;
             float bestDist = float.MaxValue;
             // Any settlement the clan owns counts, villages included.
-            foreach (Settlement s in (List<Settlement>)clan.Settlements)
+            foreach (Settlement s in clan.Settlements)
             {
                 if (s == null) continue;
                 float d = party.Position.Distance(s.Position);
@@ -1412,7 +1412,7 @@ namespace CalradiaRoundtable.Core
         {
             int count = 0;
             // Only kingdoms are counted, and a kingdom never counts itself.
-            foreach (Kingdom other in (List<Kingdom>)Kingdom.All)
+            foreach (Kingdom other in Kingdom.All)
             {
                 if (other == kingdom) continue;
                 if (kingdom.IsAtWarWith(other)) count++;
