@@ -988,17 +988,17 @@ namespace CalradiaRoundtable.Core
 
             // Only the single highest bid above the player's is considered as a buyer. Lower
             // bidders that still outbid the player are never asked.
-            var eminent = (auction.Contestants ?? new List<FiefContestant>())
+            var topBidder = (auction.Contestants ?? new List<FiefContestant>())
                 .Where(c => !c.Withdrawn && c.BidAmount > mine.BidAmount).OrderByDescending(c => c.BidAmount)
                 .FirstOrDefault();
-            var buyerClan = eminent != null ? FindClan(eminent.ClanId) : null;
+            var buyerClan = topBidder != null ? FindClan(topBidder.ClanId) : null;
             if (buyerClan?.Leader == null) return 0;
             if (RoundtableEngine.AreRivals(player, buyerClan)) return 0; // 敌手不收买
 
             int buyout = BuyoutPriceOf(player, auction, buyerClan);
             if (buyout <= 0) return 0;
 
-            int budget = BribeBudgetV2(buyerClan, eminent);
+            int budget = BribeBudgetV2(buyerClan, topBidder);
             if (budget <= 0) return 0;
 
             // This repeats the TryBribeV2 offer ladder against the player's price without moving
