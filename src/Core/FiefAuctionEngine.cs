@@ -119,8 +119,7 @@ namespace CalradiaRoundtable.Core
             }
 
             int basePrice = EstimatePrice(settlement); // 当时即刻估价，玩家看见的就是这个数
-            var by = WarMeritTracker.RankByMerit(kingdom, settlement);
-            bool hasContributionData = by.Count > 0;
+            bool hasContributionData = WarMeritTracker.RankByMerit(kingdom, settlement).Count > 0;
             var ranked = RankContributors(kingdom, settlement);
             int day = RoundtableEngine.CurrentDay;
 
