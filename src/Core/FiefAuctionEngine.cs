@@ -405,7 +405,7 @@ namespace CalradiaRoundtable.Core
             {
                 float sc = StateManager.GetDisloyalty(state, player);
                 RoundtableDiagnostics.Log($"[分封] 玩家于御前会议申领「{settlement.Name}」被拒：不忠 {sc:0.0}"
-                    + $" ≥ {8f:0.0}，已失申领资格（未扣影响力）");
+                    + $" ≥ {StateManager.DisloyaltyFiefThreshold:0.0}，已失申领资格（未扣影响力）");
                 RoundtableDiagnostics.Notify(Localizer.Get("fief_notify_claim_blocked_disloyal", sc.ToString("0.0")));
                 return false;
             }
@@ -1078,7 +1078,7 @@ namespace CalradiaRoundtable.Core
             {
                 float sc = StateManager.GetDisloyalty(state, player);
                 RoundtableDiagnostics.Log($"[分封] 玩家申领「{auction.SettlementName}」被拒：不忠 {sc:0.0}"
-                    + $" ≥ {8f:0.0}，已失申领资格");
+                    + $" ≥ {StateManager.DisloyaltyFiefThreshold:0.0}，已失申领资格");
                 RoundtableDiagnostics.Notify(Localizer.Get("fief_notify_claim_blocked_disloyal", sc.ToString("0.0")));
                 return;
             }
