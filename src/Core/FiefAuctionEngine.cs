@@ -11,7 +11,7 @@ using MCM.Abstractions.Base.Global;
 namespace CalradiaRoundtable.Core
 {
     /// <summary>
-    /// v6 分封系统。
+    /// 分封系统。
     ///   ① 先收归再分封 —— 战争胜利后，获胜方将城堡/城镇先收归王室名下，再召开分封圆桌。
     ///   ② 自主决策 —— 王室作为君主自主裁量：论功行赏、挂出拍卖或暂持；不忠越线者剔除。
     ///   ③ 分封后果 —— 战功前列未得地者、战功榜外的受封者记不忠。
@@ -21,7 +21,7 @@ namespace CalradiaRoundtable.Core
         public const int AuctionDelayDays = 3;     // 圆桌召开提前量
         public const int AuctionDurationDays = 3;  // 代理竞价：圆桌召开 → 落槌的天数
         public const int BasePriceYears = 3;       // 评估价 = 据点意义 × 3 年
-        // ---- v6.2 分封（暗标/贷款/不服后果）----
+        // ---- 分封（暗标/贷款/不服后果）----
         public const float LoanInterestRate = 0.05f; // 军功贷款年利率
         public const int LoanTermDays = 168;          // 8 个季度（2 年）期限
         public const int SeasonDays = 21;
@@ -31,7 +31,7 @@ namespace CalradiaRoundtable.Core
         private const float MeritTopRelief = 2f;  // 战功第一者的不忠减免
         private const float GrantInfluenceRatio = 1.2f; // 王室可拒赐除非申领者影响力是王室 ×1.2
         private const int VassalRequestDelayDays = 10; // 保留据点一段时间后才允许封臣申领
-        // ---- v6.3 全自动御前拍卖（5 天制）----
+        // ---- 全自动御前拍卖（5 天制）----
         public const int V2AuctionDurationDays = 5;   // 圆桌召开 → 定调落槌的天数
         private const int V2RevealDay = 2;            // 第2天公开出价
         private const int V2BackroomEndDay = 3;       // 第3天桌下讨价还价
@@ -272,7 +272,7 @@ namespace CalradiaRoundtable.Core
                 if (clan?.Leader == null) continue;
                 if (clan == kingdom?.RulingClan) continue; // 王室自身不受赏
                 if (kingdom?.Clans != null && !kingdom.Clans.Contains(clan)) continue;
-                if (StateManager.IsDisloyalToClaim(state, clan)) // ⑥ 不忠越线
+                if (StateManager.IsDisloyalToClaim(state, clan)) // 不忠越线
                 {
                     RoundtableDiagnostics.Log($"[分封] {clan.Name} 不忠越线，论功行赏剔除，顺延下一位");
                     continue;
@@ -438,11 +438,11 @@ namespace CalradiaRoundtable.Core
         }
 
         // ================================================================
-        // v6.3 分封 5 天拍卖
+        // 分封 5 天拍卖
         // 封标(第0-1天) → 揭示(第2天) → 桌下(第3天) → 呈上(第4天) → 落槌(第5天)
         // ================================================================
 
-        /// <summary>v6.3 五日拍卖总开关（MCM 设置）。</summary>
+        /// <summary>五日拍卖总开关（MCM 设置）。</summary>
         public static bool V2Enabled =>
             GlobalSettings<RoundtableSettings>.Instance?.FiefAuctionV2Enabled ?? false;
         /// <summary>玩家出价占家族财富的比例（默认 10%）。</summary>
@@ -1020,7 +1020,7 @@ namespace CalradiaRoundtable.Core
             var best = (auction.Contestants ?? new List<FiefContestant>())
                 .Where(c => !c.Withdrawn)
                 .Select(c => new { Contestant = c, Clan = FindClan(c.ClanId) })
-                .Where(x => x.Clan?.Leader != null && !StateManager.IsDisloyalToClaim(state, x.Clan)) // ⑥ 不忠越线剔除
+                .Where(x => x.Clan?.Leader != null && !StateManager.IsDisloyalToClaim(state, x.Clan)) // 不忠越线剔除
                 .OrderByDescending(x => GrantRank(x.Contestant.Weight, x.Clan, ruler))
                 .FirstOrDefault();
 

@@ -669,7 +669,7 @@ namespace CalradiaRoundtable.Core
             ["violation_reform"] = "政体改革（{0} → {1}）",
             ["mod_name"] = "卡拉迪亚圆桌会议",
 
-            // ---- Player clan meeting (M2.2) ------------------------------------
+            // ---- Player clan meeting -------------------------------------------
 
             ["clan_meeting_title"] = "家族会议",
             ["clan_meeting_hint"] = "家事在族内定：族长决断，成员表态仅供参考",
