@@ -505,7 +505,7 @@ namespace CalradiaRoundtable.Core
                     // 封标：AI 密封出价，并通知玩家
                     if (!auction.BiddingDone)
                     {
-                        Core.AuctionAI.RunSealedBidding(kingdom, state, auction);
+                        AuctionAI.RunSealedBidding(kingdom, state, auction);
                         // The flag is set after the AI bids, so a throw inside RunSealedBidding
                         // lets the next tick run it again.
                         auction.BiddingDone = true;
@@ -716,7 +716,7 @@ namespace CalradiaRoundtable.Core
         {
             if (clan == null) return false;
 
-            if (MCM.Abstractions.Base.Global.GlobalSettings<CalradiaRoundtable.Core.Settings.RoundtableSettings>.Instance?.TraitProfileEnabled ?? false)
+            if (GlobalSettings<RoundtableSettings>.Instance?.TraitProfileEnabled ?? false)
             {
                 var prof = RoundtableEngine.GetClanTraitProfile(clan);
                 float score = DecisionModule.Score(prof.Spread(DraftGenerator.DecisionSpreadFactor), HonorStanceTrait);
@@ -731,7 +731,7 @@ namespace CalradiaRoundtable.Core
             }
 
             var w = RoundtableEngine.GetClanTraitWeights(clan);
-            if (MCM.Abstractions.Base.Global.GlobalSettings<RoundtableSettings>.Instance?.DecisionModuleEnabled ?? false)
+            if (GlobalSettings<RoundtableSettings>.Instance?.DecisionModuleEnabled ?? false)
             {
                 float score = DecisionModule.Score(w.Spread(DraftGenerator.DecisionSpreadFactor), HonorStance);
                 bool honorable = score > 1f / 3f;
@@ -1116,7 +1116,7 @@ namespace CalradiaRoundtable.Core
             // A clan holding five or more fiefs never enters, whatever its traits.
             if (ownedFiefs >= MaxFiefsForBid) return false;
 
-            if (MCM.Abstractions.Base.Global.GlobalSettings<CalradiaRoundtable.Core.Settings.RoundtableSettings>.Instance?.TraitProfileEnabled ?? false)
+            if (GlobalSettings<RoundtableSettings>.Instance?.TraitProfileEnabled ?? false)
             {
                 var prof = RoundtableEngine.GetClanTraitProfile(clan);
                 float wantsProf = DecisionModule.Score(
@@ -1333,8 +1333,8 @@ namespace CalradiaRoundtable.Core
             // The score is capped at 10, but the violation entry records the full amount even when
             // the cap absorbed part of it.
             rec.DisloyaltyScore = Math.Min(10f, rec.DisloyaltyScore + amount);
-            rec.Violations.Add(CalradiaRoundtable.Models.ViolationEntry.Create(
-                "violation_fief_grant", amount, new[] { CalradiaRoundtable.Models.ViolationEntry.Key(reasonKey) }));
+            rec.Violations.Add(ViolationEntry.Create(
+                "violation_fief_grant", amount, new[] { ViolationEntry.Key(reasonKey) }));
         }
 
         /// <summary>
