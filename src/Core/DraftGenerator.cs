@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using CalradiaRoundtable.Core.Settings;
 using CalradiaRoundtable.Models;
 using MCM.Abstractions.Base.Global;
 using TaleWorlds.CampaignSystem;
@@ -187,7 +188,7 @@ namespace CalradiaRoundtable.Core
                 return;
 
             RoundtableDiagnostics.LogTraitProfileSwitchOnce();
-            bool useTraits = MCM.Abstractions.Base.Global.GlobalSettings<CalradiaRoundtable.Core.Settings.RoundtableSettings>.Instance?.TraitProfileEnabled ?? false;
+            bool useTraits = GlobalSettings<RoundtableSettings>.Instance?.TraitProfileEnabled ?? false;
             // Diagnostics only: the values computed here are logged and not returned.
             var levelCounts = new Dictionary<MobilizationLevel, int>();
             var samples = new List<string>();
@@ -333,10 +334,10 @@ namespace CalradiaRoundtable.Core
         }
 
         private static float NationalFitWeight =>
-            (MCM.Abstractions.Base.Global.GlobalSettings<CalradiaRoundtable.Core.Settings.RoundtableSettings>.Instance?.NationalFitInfluence ?? 200) / 100f;
+            (GlobalSettings<RoundtableSettings>.Instance?.NationalFitInfluence ?? 200) / 100f;
 
         private static float FitPower =>
-            (MCM.Abstractions.Base.Global.GlobalSettings<CalradiaRoundtable.Core.Settings.RoundtableSettings>.Instance?.NationalFitInfluence ?? 200) / 50f;
+            (GlobalSettings<RoundtableSettings>.Instance?.NationalFitInfluence ?? 200) / 50f;
 
         public static float NationalAlignment(KingdomState state, MobilizationLevel level)
         {
@@ -350,7 +351,7 @@ namespace CalradiaRoundtable.Core
         {
             float baseSupport = RoundtableEngine.CalculateClanSupport(state, clan);
             float intent;
-            if (MCM.Abstractions.Base.Global.GlobalSettings<CalradiaRoundtable.Core.Settings.RoundtableSettings>.Instance?.TraitProfileEnabled ?? false)
+            if (GlobalSettings<RoundtableSettings>.Instance?.TraitProfileEnabled ?? false)
             {
                 var clanTraits = RoundtableEngine.GetClanTraitProfile(clan).Spread(DecisionSpreadFactor);
                 // In trait mode the score is multiplied by 5/3 (1.6666667). The three-weight path
@@ -385,7 +386,7 @@ namespace CalradiaRoundtable.Core
             var candidates = DraftNationalProfiles.Keys.Where(k =>
                 (!defensive || !IsOffensive(k)) &&
                 (available == null || available.Contains(k)));
-            if (MCM.Abstractions.Base.Global.GlobalSettings<CalradiaRoundtable.Core.Settings.RoundtableSettings>.Instance?.TraitProfileEnabled ?? false)
+            if (GlobalSettings<RoundtableSettings>.Instance?.TraitProfileEnabled ?? false)
             {
                 var traits = RoundtableEngine.GetClanTraitProfile(clan);
                 return DecisionModule.PickBest(traits.Spread(DecisionSpreadFactor), candidates,
@@ -513,7 +514,7 @@ namespace CalradiaRoundtable.Core
             {
                 // The setting is divided by 50 and clamped to 1..4. The default 100 gives 2, 25
                 // gives 1, and 300 gives 4.
-                float raw = (MCM.Abstractions.Base.Global.GlobalSettings<CalradiaRoundtable.Core.Settings.RoundtableSettings>.Instance?.AiDecisionSpread ?? 100) / 50f;
+                float raw = (GlobalSettings<RoundtableSettings>.Instance?.AiDecisionSpread ?? 100) / 50f;
                 if (raw < 1f) raw = 1f;
                 if (raw > 4f) raw = 4f;
                 return raw;
@@ -687,7 +688,7 @@ namespace CalradiaRoundtable.Core
             if (count > 0)
                 return center / count;
 
-            var hero = TaleWorlds.CampaignSystem.Hero.MainHero;
+            var hero = Hero.MainHero;
             if (hero?.PartyBelongedTo != null)
                 return hero.PartyBelongedTo.GetPosition2D;
             if (hero?.CurrentSettlement != null)
