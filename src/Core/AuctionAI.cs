@@ -46,7 +46,7 @@ namespace CalradiaRoundtable.Core
 
             bool isDefendingChallenger = topClan != null && clan.StringId == topClan.StringId;
             // Clans holding five or more fiefs never bid, including the top clan.
-            if (count >= 5) return;
+            if (count >= FiefAuctionEngine.MaxFiefsForBid) return;
             if (clan == Clan.PlayerClan) return; // 玩家家族不由 AI 代为出价
 
             if (!isDefendingChallenger && topClan?.Leader != null)
@@ -129,7 +129,7 @@ namespace CalradiaRoundtable.Core
         private static void ConsiderSealedBid(KingdomState state, FiefAuctionState auction, Clan clan)
         {
             int count = clan.Fiefs?.Count() ?? 0;
-            if (count >= 5) return;
+            if (count >= FiefAuctionEngine.MaxFiefsForBid) return;
             if (clan == Clan.PlayerClan) return; // 玩家家族不由 AI 代为出价
             // Truncated to whole gold.
             int w = (int)(clan.Gold * FiefAuctionEngine.BidWealthRatio);  // 财力长出报价：越富越舍得砸金
