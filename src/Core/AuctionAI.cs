@@ -44,12 +44,12 @@ namespace CalradiaRoundtable.Core
             int count = clan.Fiefs?.Count() ?? 0;
             int gold = clan.Gold;
 
-            bool isDefendingChallenger = topClan != null && clan.StringId == topClan.StringId;
+            bool isTopClan = topClan != null && clan.StringId == topClan.StringId;
             // Clans holding five or more fiefs never bid, including the top clan.
             if (count >= FiefAuctionEngine.MaxFiefsForBid) return;
             if (clan == Clan.PlayerClan) return; // 玩家家族不由 AI 代为出价
 
-            if (!isDefendingChallenger && topClan?.Leader != null)
+            if (!isTopClan && topClan?.Leader != null)
             {
                 int relationWithTop = clan.Leader.GetRelation(topClan.Leader);
                 if (relationWithTop > FriendlyRelation) return;
@@ -62,7 +62,7 @@ namespace CalradiaRoundtable.Core
 
             // Example with a base of 10000: gold 25000 bids 15000; gold 6000 borrows 4000 and bids
             // 10000; gold 15000 bids 11000.
-            if (isDefendingChallenger)
+            if (isTopClan)
             {
                 if (gold > basePrice * 2)
                 {
@@ -91,9 +91,9 @@ namespace CalradiaRoundtable.Core
 
             // This checks whether the current top contributor has any entry in the history, not
             // this clan.
-            bool hasAlreadyBid = auction.BidHistory != null &&
+            bool topHasBid = auction.BidHistory != null &&
                                  auction.BidHistory.Any(b => b.ClanId == auction.TopContributorClanId);
-            if (!hasAlreadyBid) return;
+            if (!topHasBid) return;
 
             if (count < 3 && gold > basePrice * 0.5f)
                 Bid(auction, clan, (int)(basePrice * 1.1f));
