@@ -229,7 +229,7 @@ namespace CalradiaRoundtable.Core
         private static float DefenseAffinityTrait(Clan provider)
             => DecisionModule.Score(
                    RoundtableEngine.GetClanTraitProfile(provider).Spread(DraftGenerator.DecisionSpreadFactor),
-                   DefenseStanceTrait) * 1.6666667f;
+                   DefenseStanceTrait) * DecisionModule.TraitToSharedScale;
 
         private static float ClampWillingness(float scale)
         {
@@ -254,11 +254,11 @@ namespace CalradiaRoundtable.Core
                 // Willingness = 1 + (affinity − 1/3) × 1.8, clamped to [0.6, 1.4]. Affinity 1/3
                 // gives exactly 1.0, and affinity 0.5 gives 1.30. Affinity 0 gives 0.4, which is
                 // raised to 0.6, and affinity 1 gives 2.2, which is capped at 1.4.
-                float aff = ClampWillingness(1f + (aff5 - 0.33333334f) * DefenseWillingnessGain);
+                float aff = ClampWillingness(1f + (aff5 - DecisionModule.NeutralBase) * DefenseWillingnessGain);
                 // The three-track value is computed only for the log line and does not affect the
                 // result.
                 float legacy = ClampWillingness(1f + (DefenseAffinity(RoundtableEngine.GetClanTraitWeights(provider))
-                    - 0.33333334f) * DefenseWillingnessGain);
+                    - DecisionModule.NeutralBase) * DefenseWillingnessGain);
                 RoundtableDiagnostics.LogTraitProfileSwitchOnce();
                 RoundtableDiagnostics.Log(
                     $"[决策·协防·量] 提供方={provider.Name}性格{RoundtableEngine.GetClanTraitProfile(provider)}"
@@ -268,7 +268,7 @@ namespace CalradiaRoundtable.Core
             // With both switches off, willingness stays 1 and the draw is not scaled.
             if (MCM.Abstractions.Base.Global.GlobalSettings<RoundtableSettings>.Instance?.DecisionModuleEnabled != true) return 1.0f;
             float aff3 = DefenseAffinity(RoundtableEngine.GetClanTraitWeights(provider));
-            return ClampWillingness(1f + (aff3 - 0.33333334f) * DefenseWillingnessGain);
+            return ClampWillingness(1f + (aff3 - DecisionModule.NeutralBase) * DefenseWillingnessGain);
         }
 
         /// <summary>
@@ -298,7 +298,7 @@ namespace CalradiaRoundtable.Core
                 float aff5 = DefenseAffinityTrait(provider);
                 // Threshold = −20 + (1/3 − affinity) × 60, with no clamp. Affinity 0.5 gives −30
                 // (easier to pass), and affinity 0 gives 0. Affinity 1 gives −60.
-                float thr5 = BaseApproveRelation + (0.33333334f - aff5) * RelationToleranceScale;
+                float thr5 = BaseApproveRelation + (DecisionModule.NeutralBase - aff5) * RelationToleranceScale;
                 bool ok5 = relation >= thr5;
                 RoundtableDiagnostics.LogTraitProfileSwitchOnce();
                 RoundtableDiagnostics.Log(
@@ -312,7 +312,7 @@ namespace CalradiaRoundtable.Core
                 var traits = RoundtableEngine.GetClanTraitWeights(provider);
                 float aff = DefenseAffinity(traits);
                 // higher affinity lowers the threshold / 契合=愿出兵=更易过线。
-                float newThr = BaseApproveRelation + (0.33333334f - aff) * RelationToleranceScale;
+                float newThr = BaseApproveRelation + (DecisionModule.NeutralBase - aff) * RelationToleranceScale;
                 bool ok = relation >= newThr;
                 RoundtableDiagnostics.LogDecisionModuleSwitchOnce();
                 RoundtableDiagnostics.Log($"[决策·协防] 提供方={provider.Name}性格{traits} 契合={aff:F4} 门槛={newThr:F1}" +
