@@ -93,8 +93,6 @@ namespace CalradiaRoundtable.Core
             // prune old resolved ones / 清旧
             state.DefenseRequests.RemoveAll(r => r.Resolved && today - r.Day > ResolvedKeepDays);
 
-            RoundtableEngine.IsPlayerRuler(kingdom);
-
             // detect / 发现
             foreach (var s in Settlement.All)
             {
