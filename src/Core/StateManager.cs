@@ -244,8 +244,8 @@ namespace CalradiaRoundtable.Core
             }
 
             // 处置后不忠值回落
-            rec.DisloyaltyScore = Math.Max(0f, rec.DisloyaltyScore - 3f);
-            rec.Violations.Add(ViolationEntry.Create("violation_confiscate",3f, new[] { ViolationEntry.Text(targetSettlement.Name?.ToString()) }));
+            rec.DisloyaltyScore = Math.Max(0f, rec.DisloyaltyScore - ConfiscateRelief);
+            rec.Violations.Add(ViolationEntry.Create("violation_confiscate",ConfiscateRelief, new[] { ViolationEntry.Text(targetSettlement.Name?.ToString()) }));
 
             RoundtableDiagnostics.Log($"[叛国] {kingdom.Name} 的 {clan.Name} 不忠过甚，" +
                                 $"{ruler.Name} 剥夺其「{targetSettlement.Name}」收归王室");
