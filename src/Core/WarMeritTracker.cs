@@ -143,7 +143,7 @@ namespace CalradiaRoundtable.Core
             {
                 // The ruling clan gets neither loyalty credit nor disloyalty relief.
                 if (ReferenceEquals(clan, clan.Kingdom?.RulingClan)) continue;
-                _ = LastFoughtDay[clan.StringId] = d;
+                LastFoughtDay[clan.StringId] = d;
                 StateManager.ReduceDisloyalty(
                     RoundtableEngine.GetState(clan.Kingdom), clan,
                     SiegeParticipationRelief, "violation_merit_siege", placeName);
