@@ -39,7 +39,7 @@ namespace CalradiaRoundtable.Core
         private void DailyTickCore()
         {
             _day++;
-            int year = (int)CampaignTime.Now.GetYear;
+            int year = CampaignTime.Now.GetYear;
             Kingdom mod = Clan.PlayerClan?.Kingdom;
 
             var cur = new Dictionary<string, HashSet<string>>();
