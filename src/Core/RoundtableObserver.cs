@@ -40,7 +40,7 @@ namespace CalradiaRoundtable.Core
         {
             _day++;
             int year = CampaignTime.Now.GetYear;
-            Kingdom mod = Clan.PlayerClan?.Kingdom;
+            Kingdom playerKingdom = Clan.PlayerClan?.Kingdom;
 
             var cur = new Dictionary<string, HashSet<string>>();
             foreach (var k in Kingdom.All)
@@ -72,13 +72,13 @@ namespace CalradiaRoundtable.Core
                         if (!byId.TryGetValue(b, out var kb)) continue;
                         // The target tag is added only for the player's kingdom, and only when its
                         // current resolution names this other kingdom.
-                        bool target = ka == mod && res?.TargetKingdom != null && res.TargetKingdom.StringId == b;
+                        bool target = ka == playerKingdom && res?.TargetKingdom != null && res.TargetKingdom.StringId == b;
                         sb.AppendLine($"  [宣战] {ka.Name} → {kb.Name}{(target ? " [MOD目标]" : "")}");
                     }
                     foreach (var b in prev.Except(kv.Value))
                     {
                         if (!byId.TryGetValue(b, out var kb)) continue;
-                        bool target = ka == mod && res?.TargetKingdom != null && res.TargetKingdom.StringId == b;
+                        bool target = ka == playerKingdom && res?.TargetKingdom != null && res.TargetKingdom.StringId == b;
                         sb.AppendLine($"  [议和] {ka.Name} ↔ {kb.Name}{(target ? " [MOD目标]" : "")}");
                     }
                 }
@@ -100,7 +100,7 @@ namespace CalradiaRoundtable.Core
                 string rs = r != null ? $"{Describe(r.Level)}→{r.TargetKingdom?.Name}" : "无";
                 sb.Append($"  {k.Name} | 决议 {rs} | 交战 {warCount}[{string.Join(",", enemies)}]" +
                          $" | 军团 {armies}支/队 {parties}/兵 {troops}");
-                if (k == mod && r != null && r.TargetKingdom != null)
+                if (k == playerKingdom && r != null && r.TargetKingdom != null)
                 {
                     bool at = k.IsAtWarWith(r.TargetKingdom);
                     sb.Append($" | [MOD] 对目标宣战={(at ? "是" : "否")}");
