@@ -37,28 +37,28 @@ namespace CalradiaRoundtable.Core
         {
             TraitProfile heroProfile = RoundtableEngine.GetHeroTraitProfile(hero);
 
-            TraitProfile directionProf, opposeProf;
+            TraitProfile supportProf, opposeProf;
             // 议程原型投影（特质向量，分量 0–1、归一化）。
             switch (agenda)
             {
                 case AgendaFound:
-                    directionProf = TraitProfile.Normalize(0.15f, 0.10f, 0.35f, 0.20f, 0.20f);
+                    supportProf = TraitProfile.Normalize(0.15f, 0.10f, 0.35f, 0.20f, 0.20f);
                     opposeProf = TraitProfile.Normalize(0.20f, 0.50f, 0.10f, 0.10f, 0.10f);
                     break;
                 case AgendaPolitics:
-                    directionProf = TraitProfile.Normalize(0.15f, 0.45f, 0.15f, 0.15f, 0.1f);
+                    supportProf = TraitProfile.Normalize(0.15f, 0.45f, 0.15f, 0.15f, 0.1f);
                     opposeProf = TraitProfile.Normalize(0.20f, 0.15f, 0.35f, 0.15f, 0.15f);
                     break;
                 // Any agenda other than found, including null, is scored with the same prototypes
                 // as politics.
                 default:
-                    directionProf = TraitProfile.Normalize(0.15f, 0.45f, 0.15f, 0.15f, 0.1f);
+                    supportProf = TraitProfile.Normalize(0.15f, 0.45f, 0.15f, 0.15f, 0.1f);
                     opposeProf = TraitProfile.Normalize(0.20f, 0.15f, 0.35f, 0.15f, 0.15f);
                     break;
             }
 
             // 相对倾向 = 本人对「表态」的 Dot 分值 − 其对「非表态」的 Dot 分值。
-            float relativeScore = heroProfile.Dot(directionProf) - heroProfile.Dot(opposeProf);
+            float relativeScore = heroProfile.Dot(supportProf) - heroProfile.Dot(opposeProf);
 
             // Only scores strictly outside the band count. A relative score of 0.05 is agree and
             // −0.05 is oppose, while exactly ±0.03 stays hold.
