@@ -152,10 +152,8 @@ namespace CalradiaRoundtable.Core
             if (clan == null) return "";
             // A missing fief collection counts as zero fiefs.
             int fiefs = clan.Fiefs?.Count() ?? 0;
-            int lords = 0, comps = 0;
-            CollectAttendees(clan, out List<Hero> l, out List<Hero> c);
-            lords = l.Count; comps = c.Count;
-            return Localizer.Get("clan_meeting_status", clan.Name, clan.Tier, (int)clan.Influence, fiefs, lords, comps);
+            CollectAttendees(clan, out List<Hero> lords, out List<Hero> comps);
+            return Localizer.Get("clan_meeting_status", clan.Name, clan.Tier, (int)clan.Influence, fiefs, lords.Count, comps.Count);
         }
 
         /// <summary>记录一次家族会议的议程与参会者立场。</summary>
