@@ -21,7 +21,7 @@ namespace CalradiaRoundtable.Core
     {
         /// <summary>钱轨立族钱：主家族长向新族输纳 50000 第纳尔。</summary>
         private const int SupportGold = 50000;
-        /// <summary>地轨门槛：自有封地不足 3 块不拆（§4.9 C-1 拆分后须留一块）。</summary>
+        /// <summary>地轨门槛：自有封地不足 3 块不拆（拆分后须留一块）。</summary>
         private const int MinOwnFiefsToSplit = 3;
         /// <summary>新族起步等级。</summary>
         private const int NewClanTier = 1;

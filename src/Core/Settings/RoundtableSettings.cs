@@ -61,7 +61,7 @@ namespace CalradiaRoundtable.Core.Settings
         public Dropdown<string> ModLanguage { get; set; } = new Dropdown<string>(
             new List<string> { LanguageZh, LanguageEn }, 0);
 
-        // ───── 战略落实（变更案）开关与参数 ─────
+        // ───── 战略落实开关与参数 ─────
         [SettingPropertyBool("{=crt_set_ai_targeting}AI 优先攻打决议目标", Order = 0,
             RequireRestart = false, HintText = "{=crt_hint_ai_targeting}开启后，持有进攻性决议的王国会让部队集中攻打决议指向的据点类型（村镇/城堡/城市/敌国），战略目的性更明确；关闭则恢复原生 AI 的平均进攻行为。")]
         [SettingPropertyGroup("{=crt_grp_strategy}战略落实", GroupOrder = 1)]
