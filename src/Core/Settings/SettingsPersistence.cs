@@ -18,7 +18,7 @@ namespace CalradiaRoundtable.Core.Settings
         /// <summary>
         /// Read first as a fallback. Values from crt_settings.txt override it key by key.
         /// </summary>
-        private static readonly string LegacyMcMFilePath = BuildPath("settings.txt");
+        private static readonly string LegacyMcmFilePath = BuildPath("settings.txt");
 
         /// <summary>
         /// Stays null until Load succeeds. A Tick while it is null always counts as a change and
@@ -42,7 +42,7 @@ namespace CalradiaRoundtable.Core.Settings
             // Ordinal comparison means keys must match property names exactly, case included.
             var values = new Dictionary<string, string>(StringComparer.Ordinal);
             // 旧 settings.txt 先读作兜底，crt_ 文件里的值覆盖之。
-            ReadInto(LegacyMcMFilePath, values);
+            ReadInto(LegacyMcmFilePath, values);
             ReadInto(FilePath, values);
             foreach (var kv in values)
             {
