@@ -556,8 +556,6 @@ namespace CalradiaRoundtable.Core
         // ---- 两份日志：调试日志受 VerboseLogging 开关控制；
         // 旁观日志 council_observe.log 永远写入，与调试开关无关。
 
-        private const string LogFileName = "council_debug.log";
-        private const string ObserveFileName = "council_observe.log";
         private static string Dir
         {
             get
@@ -568,8 +566,8 @@ namespace CalradiaRoundtable.Core
                 return string.IsNullOrEmpty(dir) ? "." : dir;
             }
         }
-        private static string LogPath     => Path.Combine(Dir, LogFileName);
-        private static string ObservePath => Path.Combine(Dir, ObserveFileName);
+        private static string LogPath     => Path.Combine(Dir, RoundtableConstants.LogFileName);
+        private static string ObservePath => Path.Combine(Dir, RoundtableConstants.ObserveLogFileName);
 
         private static void WriteTo(string path, string message)
         {

@@ -282,7 +282,7 @@ namespace CalradiaRoundtable.Core
                 System.IO.Directory.CreateDirectory(dir);
                 // The file is appended next to the mod assembly with a local-time stamp. Every
                 // failure is swallowed, so logging can never break loading.
-                System.IO.File.AppendAllText(System.IO.Path.Combine(dir, "council_debug.log"), $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {msg}\n");
+                System.IO.File.AppendAllText(System.IO.Path.Combine(dir, RoundtableConstants.LogFileName), $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {msg}\n");
             }
             catch { }
         }
