@@ -357,7 +357,7 @@ namespace CalradiaRoundtable.Core
                 // In trait mode the score is multiplied by 5/3 (1.6666667). The three-weight path
                 // below uses the plain dot product.
                 intent = DecisionModule.Score(clanTraits, DraftTraitProfiles[level])
-                         * 1.6666667f;
+                         * DecisionModule.TraitToSharedScale;
             }
             else
             {
