@@ -80,7 +80,7 @@ namespace CalradiaRoundtable.UI
 
             var items = BuildAgenda(clan);
             // An empty agenda is never shown. The player gets a notice and the request is dropped.
-            if (items.Count == 0) // §1.9 空单不开
+            if (items.Count == 0) // 空单不开
             {
                 RoundtableDiagnostics.LogError("[家族会议] 无可议议程，界面未开");
                 RoundtableDiagnostics.Notify(Localizer.Get("clan_meeting_none"));
@@ -239,7 +239,7 @@ namespace CalradiaRoundtable.UI
                 true, false);
         }
 
-        /// <summary>选完随迁同伴 → 自有封地不足 3 块（§4.9 C-1：拆分后须留一块）直接走钱轨；
+        /// <summary>选完随迁同伴 → 自有封地不足 3 块（拆分后须留一块）直接走钱轨；
         /// 否则让玩家在地轨封地与钱轨之间挑选。</summary>
         private static void RouteFoundFief(Clan clan, List<string> chosenIds)
         {
@@ -252,7 +252,7 @@ namespace CalradiaRoundtable.UI
             }
 
             var own = ClanFoundationEngine.SourceOwnFiefs(clan);
-            // A fief split must leave the clan at least one fief (§4.9 C-1), so fewer than 3 own
+            // A fief split must leave the clan at least one fief, so fewer than 3 own
             // fiefs skips the picker. For example, 2 fiefs go straight to gold, while 3 fiefs open
             // the picker.
             if (own.Count < 3)

@@ -10,7 +10,7 @@ using TaleWorlds.Core;
 namespace CalradiaRoundtable.UI
 {
     /// <summary>
-    /// 圆桌·政治生态界面。yixi.md 阶段 2E：玩家 M2 加入「结盟（同盟）」与「结派（自选家族）」
+    /// 圆桌·政治生态界面。玩家 M2 加入「结盟（同盟）」与「结派（自选家族）」
     /// 两条举措 —— 结盟与结派是盟主自动流程，无论结盟结派一向不问玩家，现在放出上桌子的口子。
     ///
     /// 第一界面允许直接确认结盟、解盟和结派，再进入目标选择界面。准入条件与自动机保持一致。
@@ -119,7 +119,7 @@ namespace CalradiaRoundtable.UI
                 // Marks rows that involve the player's own clan. me is null-checked here because
                 // PlayerClan is tested for null at the top of this method.
                 var mine = me != null && f.MemberClanIds.Contains(me.StringId);
-                // yixi.md M2C：只读浏览也亮派系训示 —— 玩家的人脉界面不再只看得见盟约
+                // 只读浏览也亮派系训示 —— 玩家的人脉界面不再只看得见盟约
                 var directive = RoundtableEngine.ActiveDirective(f);
                 // When no directive is active, the hint gets no extra text. Otherwise it shows the
                 // directive name and its remaining days.
@@ -224,7 +224,7 @@ namespace CalradiaRoundtable.UI
             }
         }
 
-        // ---------- yixi.md: 派系训示 · 对哪个派系 ----------
+        // ---------- 派系训示 · 对哪个派系 ----------
 
         private static void PickDirectiveFaction(Kingdom kingdom)
         {

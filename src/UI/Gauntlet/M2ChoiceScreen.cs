@@ -5,7 +5,7 @@ using CalradiaRoundtable.Core;
 
 namespace CalradiaRoundtable.UI.Gauntlet
 {
-    // 单个选项（卷 13 §13.12）。Detail 是点中该条目后右侧展示的补充（口语化），空则退回标题与 Hint。
+    // 单个选项。Detail 是点中该条目后右侧展示的补充（口语化），空则退回标题与 Hint。
     public sealed class M2ChoiceItem
     {
         /// <summary>
@@ -36,7 +36,7 @@ namespace CalradiaRoundtable.UI.Gauntlet
         }
     }
 
-    // 卷 22（v7.1）数字输入模式：带此项时，「条目列表」整体换成「数字显示 + 0-9/退格/清空 + 步进」，
+    // 数字输入模式：带此项时，「条目列表」整体换成「数字显示 + 0-9/退格/清空 + 步进」，
     // 右栏实时预览数字的政务含义，主动作按钮（Req.PrimaryLabel）交回调 OnConfirm。
     public sealed class M2NumberInputSpec
     {
@@ -72,11 +72,11 @@ namespace CalradiaRoundtable.UI.Gauntlet
         public Action OnCancel;
         public string LogTag = "[选择界面]";
 
-        // 卷 22（v7.1）：非 null 时走「数字输入」模式（封爵给领地等），Items 视为空
+        // 非 null 时走「数字输入」模式（封爵给领地等），Items 视为空
         public M2NumberInputSpec NumberInput;
     }
 
-    // 卷 12 §12.4 第 3 节：通用「选择界面」。
+    // 通用「选择界面」。
     public static class M2ChoiceScreen
     {
         static readonly M2LayerHost Host = new M2LayerHost("[选择界面]", "M2ChoiceLayer", 500);
@@ -92,16 +92,16 @@ namespace CalradiaRoundtable.UI.Gauntlet
         private static string _detailId;        // 当前右侧展示哪条（悬停/点击）
         private static int _page;               // 当前页（0 起）
 
-        // 卷 22（v7.1）：数字输入模式状态（_req.NumberInput != null 时生效）
+        // 数字输入模式状态（_req.NumberInput != null 时生效）
         private static M2NumberInputSpec _number;
         private static int _value;
 
-        // 卷 13 §13.18.2：推迟到下一帧挂层（详见 feedback_launch_deferral_and_bad_image_id）。
+        // 推迟到下一帧挂层。
         private static bool _pendingOpen;
         private static M2ChoiceRequest _pendingReq;
-        // 卷 13 §13.18.3：交接回调延后到下一帧（详见「选择界面交接回调」教训条目）。
+        // 交接回调延后到下一帧。
         private static Action _pendingHandoff;
-        // 卷 17 卫生：单调帧计数。
+        // 单调帧计数。
         private static int _frame;
         /// <summary>
         /// A request opens only after BeginFrame has advanced _frame at least once, so if
@@ -111,7 +111,7 @@ namespace CalradiaRoundtable.UI.Gauntlet
 
         public static bool IsOpen => Host.IsOpen;
 
-        // 卷 17：每帧推进一次单调帧计数。
+        // 每帧推进一次单调帧计数。
         public static void BeginFrame() => _frame++;
 
         // ────────────────────── 公开入口 ──────────────────────
@@ -135,7 +135,7 @@ namespace CalradiaRoundtable.UI.Gauntlet
             RoundtableDiagnostics.Log($"{request.LogTag} 选择界面已登记（{request.Items?.Count ?? 0} 项），落地帧 {_pendingFrame}（当前 {_frame}）");
         }
 
-        // 卷 15.2 工序：由 Host 每帧调用，到帧后装配并挂层。
+        // 由 Host 每帧调用，到帧后装配并挂层。
         public static void ProcessPending()
         {
             if (!_pendingOpen) return;
@@ -178,7 +178,7 @@ namespace CalradiaRoundtable.UI.Gauntlet
                     RenderPage();
                 }
 
-                // 卷 13 §13.18.4：装配完成但还没挂层
+                // 装配完成但还没挂层
                 RoundtableDiagnostics.LogError($"{req.LogTag} 装配完成（{req.Items?.Count ?? 0} 项 / {pages} 页），即将挂层");
 
                 // Handlers are attached only after the view model is filled in.
@@ -192,7 +192,7 @@ namespace CalradiaRoundtable.UI.Gauntlet
                 _vm.ClearRequested += OnClearRequested;
                 _vm.StepRequested += OnStepRequested;
 
-                // 卷 13 §13.17.1：ESC 关闭（等同取消）开启
+                // ESC 关闭（等同取消）开启
                 if (Host.Open(MovieName, _vm, null, true))
                     RoundtableDiagnostics.Log(_number != null
                         ? $"{req.LogTag} 数字输入界面已打开：范围 {_number.Min} ~ {_number.Max}，初值 {_value}"
@@ -207,7 +207,7 @@ namespace CalradiaRoundtable.UI.Gauntlet
             }
         }
 
-        // 卷 15.2 工序：ESC 关闭（等同取消）的轮询 + 交接（核心判据 22.1）。
+        // ESC 关闭（等同取消）的轮询 + 交接。
         public static void ProcessPendingHandoff()
         {
             // ESC is checked before any queued handoff. The cancel handoff it queues runs on a
@@ -266,7 +266,7 @@ namespace CalradiaRoundtable.UI.Gauntlet
         {
             if (_number != null)
             {
-                // 卷 22 数字输入：提交当前数值交调用方；范围已被按钮钳死，此处仍由调用方二次校验
+                // 数字输入：提交当前数值交调用方；范围已被按钮钳死，此处仍由调用方二次校验
                 int v = _value;
                 var onNum = _number.OnConfirm;
                 RoundtableDiagnostics.Log($"{_req.LogTag} 数字输入确认：{v}");
@@ -290,7 +290,7 @@ namespace CalradiaRoundtable.UI.Gauntlet
             RoundtableDiagnostics.Log($"{_req.LogTag} 提交选择：{string.Join(" / ", picks)}");
             DetachEvents();
             CloseInternal();
-            // 卷 13 §13.18.3：交接回调延后到下一帧，避免「选国策」压瘫主地图
+            // 交接回调延后到下一帧，避免「选国策」压瘫主地图
             if (confirm != null) _pendingHandoff = () => confirm(picks);
         }
 
@@ -303,7 +303,7 @@ namespace CalradiaRoundtable.UI.Gauntlet
             if (onCancel != null) _pendingHandoff = onCancel;
         }
 
-        // ────────────────────── 数字输入（卷 22 v7.1） ──────────────────────
+        // ────────────────────── 数字输入 ──────────────────────
 
         private static void OnDigitRequested(int digit)
         {

@@ -13,7 +13,7 @@ using TaleWorlds.ScreenSystem;
 namespace CalradiaRoundtable.UI.Gauntlet
 {
     /// <summary>
-    /// 包 M2 · 决议选择 Gauntlet 界面 —— 在卡面上展示各动员等级的可行性、代价与家族支持度：
+    /// 决议选择 Gauntlet 界面 —— 在卡面上展示各动员等级的可行性、代价与家族支持度：
     /// 玩家先看清取舍，再点选，点选后交还原生流程（游说 → 代价确认 → 落定）。
     /// 退出交由圆桌 / 附议君主裁定（AbstainFromExternal）。
     /// </summary>
