@@ -13,9 +13,9 @@ namespace CalradiaRoundtable.UI.Gauntlet
         /// Keypad state stays as plain text. Nothing in this class parses it or checks it against
         /// InputRange.
         /// </summary>
-        private string _input_text = "";
-        private string _input_unit = "";
-        private string _input_range = "";
+        private string _inputText = "";
+        private string _inputUnit = "";
+        private string _inputRange = "";
 
         // Header + action bar
         private string _title = "";
@@ -138,11 +138,11 @@ namespace CalradiaRoundtable.UI.Gauntlet
         [DataSourceProperty]
         public bool NumberMode { get => _numberMode; set { if (value != _numberMode) { _numberMode = value; OnPropertyChangedWithValue(value, "NumberMode"); } } }
         [DataSourceProperty]
-        public string InputText { get => _input_text; set { if (value != _input_text) { _input_text = value; OnPropertyChangedWithValue(value, "InputText"); } } }
+        public string InputText { get => _inputText; set { if (value != _inputText) { _inputText = value; OnPropertyChangedWithValue(value, "InputText"); } } }
         [DataSourceProperty]
-        public string InputUnit { get => _input_unit; set { if (value != _input_unit) { _input_unit = value; OnPropertyChangedWithValue(value, "InputUnit"); } } }
+        public string InputUnit { get => _inputUnit; set { if (value != _inputUnit) { _inputUnit = value; OnPropertyChangedWithValue(value, "InputUnit"); } } }
         [DataSourceProperty]
-        public string InputRange { get => _input_range; set { if (value != _input_range) { _input_range = value; OnPropertyChangedWithValue(value, "InputRange"); } } }
+        public string InputRange { get => _inputRange; set { if (value != _inputRange) { _inputRange = value; OnPropertyChangedWithValue(value, "InputRange"); } } }
 
         /// <summary>
         /// The keypad fields are always written together, so leaving number mode still overwrites
