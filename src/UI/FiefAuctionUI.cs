@@ -146,13 +146,13 @@ namespace CalradiaRoundtable.UI
             int wealth = playerClan.Gold;
             if (M2Ui.Enabled)
             {
-                bool sealed2 = FiefAuctionEngine.V2Enabled;
+                bool sealedBids = FiefAuctionEngine.V2Enabled;
                 // Sealed bids only need to be positive. Open bids must beat the current bid by at
                 // least 1, so a current bid of 5000 gives a minimum of 5001.
-                int minBid = sealed2 ? 1 : (auction.CurrentBid + 1);
+                int minBid = sealedBids ? 1 : (auction.CurrentBid + 1);
                 // Under sealed bidding the suggestion is wealth scaled by BidWealthRatio,
                 // truncated to an int and never below 1. Open bidding suggests the minimum.
-                int suggestBid = sealed2
+                int suggestBid = sealedBids
                     ? Math.Max(1, (int)(wealth * FiefAuctionEngine.BidWealthRatio))
                     : minBid;
                 M2ChoiceRequest req = new M2ChoiceRequest
@@ -235,10 +235,10 @@ namespace CalradiaRoundtable.UI
                         return;
                     }
 
-                    bool sealed3 = FiefAuctionEngine.V2Enabled;
+                    bool sealedBids = FiefAuctionEngine.V2Enabled;
                     // This applies the same minimum rule as the number-input path, but V2Enabled
                     // is read again at confirm time.
-                    if (sealed3 ? amount <= 0 : amount <= auction.CurrentBid)
+                    if (sealedBids ? amount <= 0 : amount <= auction.CurrentBid)
                     {
                         return;
                     }
