@@ -103,8 +103,8 @@ namespace CalradiaRoundtable.UI
         {
             // Names influence as the short resource whenever influence falls short, even if gold
             // is also short.
-            string goldPool = Localizer.Get(playerClan.Influence < influence ? "unit_influence" : "unit_denars");
-            RoundtableDiagnostics.Notify(Localizer.Get("substitute_shortfall", influence, gold, goldPool));
+            string shortUnit = Localizer.Get(playerClan.Influence < influence ? "unit_influence" : "unit_denars");
+            RoundtableDiagnostics.Notify(Localizer.Get("substitute_shortfall", influence, gold, shortUnit));
         }
 
         private static void ReturnToProposalSelection(Kingdom kingdom, KingdomState state)
@@ -388,13 +388,13 @@ namespace CalradiaRoundtable.UI
                 // Only clans below SupportThreshold reach this point. A score above 20 is labelled
                 // neutral, and exactly 20 or less is labelled opposed.
                 string stance = Localizer.Get(score > NeutralStanceThreshold ? "lobby_stance_neutral" : "lobby_stance_oppose");
-                string detail0 = Localizer.Get("lobby_detail", stance, score, oneGold);
+                string detail = Localizer.Get("lobby_detail", stance, score, oneGold);
                 // Every candidate starts checked, so confirming without touching the list lobbies,
                 // and pays for, all of them.
                 candidates.Add(new CalradiaRoundtable.UI.Gauntlet.M2ChoiceItem(
                     clan.StringId, clan.Name?.ToString() ?? clan.StringId,
                     Localizer.Get("lobby_row_hint", stance, score),
-                    initiallySelected: true, detail: detail0));
+                    initiallySelected: true, detail: detail));
             }
 
             // With nobody to lobby, the flow goes straight to the cost step with zero lobbying
