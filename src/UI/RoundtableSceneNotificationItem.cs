@@ -78,7 +78,7 @@ namespace CalradiaRoundtable.UI
             Equipment eq = hero.BattleEquipment.Clone(false);
             // Each of the first 12 slots is checked on its own, so a failing slot is skipped and
             // the rest are still cleared.
-            for (int i = 0, n = 12; i < n; i++)
+            for (int i = 0; i < 12; i++)
             {
                 try
                 {
@@ -86,8 +86,7 @@ namespace CalradiaRoundtable.UI
                     if (item.Item != null && item.Item.ItemType == ItemObject.ItemTypeEnum.Banner)
                     {
                         // A default element leaves the slot empty.
-                        EquipmentElement empty = default;
-                        eq[i] = empty;
+                        eq[i] = default;
                     }
                 }
                 catch { }

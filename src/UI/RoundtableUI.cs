@@ -332,14 +332,13 @@ namespace CalradiaRoundtable.UI
 
         private static string Bar(float value)
         {
-            const int lenOfBar = BarLength;
             // Maps a 0..100 index onto 10 cells. For example, 47 gives 4.7, which rounds to 5 lit
             // cells. Math.Round rounds halves to even, so 45 gives 4.5 and only 4 cells. Values
             // outside the range are clamped on the next line, so 130 shows 10 cells and -5 shows
             // 0.
-            int lit = (int)Math.Round(value / 100f * lenOfBar);
-            lit = Math.Max(0, Math.Min(lenOfBar, lit));
-            return new string('█', lit) + new string('░', lenOfBar - lit);
+            int lit = (int)Math.Round(value / 100f * BarLength);
+            lit = Math.Max(0, Math.Min(BarLength, lit));
+            return new string('█', lit) + new string('░', BarLength - lit);
         }
 
         private static string ClanName(string clanId)
