@@ -275,7 +275,7 @@ namespace CalradiaRoundtable.UI.Gauntlet
                     clanSupport[c.StringId] = s;
                     // A support value of exactly 50 counts as approval. The support/oppose split
                     // below uses the same threshold.
-                    if (s >= 50f) approveCount++;
+                    if (s >= RoundtableUIConstants.SupportThreshold) approveCount++;
                 }
                 var res = new StrategicResolution { Level = level, ClanSupport = clanSupport };
                 float score = DraftGenerator.RecalculatePassedScore(_kingdom, res);
@@ -305,7 +305,7 @@ namespace CalradiaRoundtable.UI.Gauntlet
                 foreach (var c in nobles.OrderByDescending(c => c.Influence).Take(5))
                 {
                     float s = clanSupport.TryGetValue(c.StringId, out var v) ? v : 0f;
-                    if (s >= 50f)
+                    if (s >= RoundtableUIConstants.SupportThreshold)
                     {
                         support.Add($"{c.Name} {s:F0}");
                     }
@@ -368,7 +368,7 @@ namespace CalradiaRoundtable.UI.Gauntlet
         {
             var sb = new System.Text.StringBuilder();
             sb.Append(Localizer.Get("national_tendency") + DraftGenerator.NameOf(DraftGenerator.GetNationalTendency(_state)));
-            var drafts = DraftGenerator.BuildProposals(_kingdom, _state, 3);
+            var drafts = DraftGenerator.BuildProposals(_kingdom, _state, RoundtableUIConstants.SummaryProposalCount);
             if (drafts.Count > 0)
             {
                 var names = drafts.Select(p => ClanDisplayName(p.ClanId) + "→" + DraftGenerator.Describe(p));
