@@ -118,8 +118,8 @@ namespace CalradiaRoundtable.UI
                 new M2ChoiceItem("strategy", Localizer.Get("privy_agenda_strategy"),
                     Localizer.Get("privy_agenda_strategy_hint"), true, null, Localizer.Get("privy_agenda_strategy_detail")),
                 new M2ChoiceItem("fief", ruler ? Localizer.Get("privy_agenda_fief_ruler") : Localizer.Get("privy_agenda_fief_vassal"),
-                    ruler ? Localizer.Get("privy_agenda_fief_ruler_hint") : Localizer.Get("fief_council_claim_hint", 200),
-                    true, null, ruler ? Localizer.Get("privy_agenda_fief_ruler_detail") : Localizer.Get("privy_agenda_fief_vassal_detail", 200))
+                    ruler ? Localizer.Get("privy_agenda_fief_ruler_hint") : Localizer.Get("fief_council_claim_hint", FiefCouncilUI.ClaimInfluenceCost),
+                    true, null, ruler ? Localizer.Get("privy_agenda_fief_ruler_detail") : Localizer.Get("privy_agenda_fief_vassal_detail", FiefCouncilUI.ClaimInfluenceCost))
             };
             if (ruler)
             {
@@ -130,7 +130,7 @@ namespace CalradiaRoundtable.UI
                 var g = RoundtableEngine.GetGovernment(kingdom);
                 items.Add(new M2ChoiceItem("government", Localizer.Get("privy_agenda_government"),
                     string.Format(Localizer.Get("privy_agenda_gov_hint"), Localizer.Pick(g.Name, g.NameEn)),
-                    true, null, string.Format(Localizer.Get("privy_agenda_gov_detail"), Localizer.Pick(g.Name, g.NameEn), Localizer.Pick(g.Summary, g.SummaryEn), 200, 50000)));
+                    true, null, string.Format(Localizer.Get("privy_agenda_gov_detail"), Localizer.Pick(g.Name, g.NameEn), Localizer.Pick(g.Summary, g.SummaryEn), GovernmentUI.ReformInfluenceCost, GovernmentUI.ReformGoldCost)));
             }
             // With clan meetings off, the politics item is listed for everyone. With them on, only
             // rulers can see the motion item, and only when at least one motion is pending.
