@@ -118,11 +118,11 @@ namespace CalradiaRoundtable.UI
                 bool isLords = owner != null && owner == kingdom.RulingClan;
                 // Pool is the player clan's militia available at s, whoever owns s.
                 int pool = DefenseRequestEngine.ClanMilitiaAvailable(Clan.PlayerClan, s);
-                // The 10 and 1 are format arguments of the paid-detail text. BuildItem passes the
-                // same pair, so change them together.
+                // DenarsPerMilitia and InfluencePerMilitia fill the paid-detail text. BuildItem
+                // passes the same pair.
                 string detail = isLords
                     ? string.Format(Localizer.Get("privy_defense_own_detail"), oname, pool)
-                    : string.Format(Localizer.Get("privy_defense_pay_detail"), oname, pool, 10, 1);
+                    : string.Format(Localizer.Get("privy_defense_pay_detail"), oname, pool, DefenseRequestEngine.DenarsPerMilitia, DefenseRequestEngine.InfluencePerMilitia);
                 return new InquiryElement(s, s.Name.ToString(), null, true, detail);
             }).ToList();
 
@@ -168,7 +168,7 @@ namespace CalradiaRoundtable.UI
             string hint = string.Format(Localizer.Get("privy_defense_own_hint"), oname, pool);
             string detail = isLords
                 ? string.Format(Localizer.Get("privy_defense_own_detail"), oname, pool)
-                : string.Format(Localizer.Get("privy_defense_pay_detail"), oname, pool, 10, 1);
+                : string.Format(Localizer.Get("privy_defense_pay_detail"), oname, pool, DefenseRequestEngine.DenarsPerMilitia, DefenseRequestEngine.InfluencePerMilitia);
             return new M2ChoiceItem(s.StringId, s.Name.ToString(), hint, true, null, detail);
         }
     }

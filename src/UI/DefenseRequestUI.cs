@@ -104,8 +104,8 @@ namespace CalradiaRoundtable.UI
             int willSend = Math.Min(Math.Min(required, affordable), pool);
 
             string threatLine = DefenseRequestEngine.ThreatText(threat, kingdom);
-            // willSend * 10 is passed precomputed; with willSend 20 that argument is 200.
-            string approveDetail = Localizer.Get("defense_request_approve_detail", settlementName, required, willSend, pool, clanName, 10, willSend * 10, BuildCostNote(settlementName, willSend, clanName));
+            // willSend * DenarsPerMilitia is passed precomputed; with willSend 20 that argument is 200.
+            string approveDetail = Localizer.Get("defense_request_approve_detail", settlementName, required, willSend, pool, clanName, DefenseRequestEngine.DenarsPerMilitia, willSend * DefenseRequestEngine.DenarsPerMilitia, BuildCostNote(settlementName, willSend, clanName));
 
             // === Native branch: M2 picker — same data, same two steps. ===
             if (M2Ui.Enabled)
@@ -196,7 +196,7 @@ namespace CalradiaRoundtable.UI
         /// step-1 description and approve detail.</summary>
         private static string BuildCostNote(string sName, int willSend, string cName)
         {
-            return Localizer.Get("defense_cost_note", willSend, sName, cName, 10, 1);
+            return Localizer.Get("defense_cost_note", willSend, sName, cName, DefenseRequestEngine.DenarsPerMilitia, DefenseRequestEngine.InfluencePerMilitia);
         }
 
         // Step 2: pick source → transfer → close.
