@@ -73,7 +73,7 @@ namespace CalradiaRoundtable.UI
             int fiefs = player.Fiefs?.Count() ?? 0;
             // A player holding five or more fiefs cannot bid and is only shown the notice. A null
             // fief list counts as zero.
-            if (fiefs >= 5)
+            if (fiefs >= FiefAuctionEngine.MaxFiefsForBid)
             {
                 // 已达 5 城：玩家不可竞标
                 if (M2Ui.Enabled)
@@ -84,7 +84,7 @@ namespace CalradiaRoundtable.UI
                         {
                             Title = Localizer.Get("fief_grant_title"),
                             HeadLine = Localizer.Get("fief_auction_notice_head", auction.SettlementName, auction.BasePrice),
-                            SubLine = Localizer.Get("fief_auction_notice_sub", fiefs, 5),
+                            SubLine = Localizer.Get("fief_auction_notice_sub", fiefs, FiefAuctionEngine.MaxFiefsForBid),
                             FootNote = Localizer.Get("fief_auction_notice_foot"),
                             Items = new List<M2ChoiceItem>
                             {
@@ -94,7 +94,7 @@ namespace CalradiaRoundtable.UI
                                     Localizer.Get("fief_auction_not_bid"),
                                     true,
                                     null,
-                                    Localizer.Get("fief_auction_not_bid_detail", 5))
+                                    Localizer.Get("fief_auction_not_bid_detail", FiefAuctionEngine.MaxFiefsForBid))
                             },
                             MultiSelect = false,
                             PrimaryLabel = Localizer.Get("fief_auction_ok"),
@@ -111,7 +111,7 @@ namespace CalradiaRoundtable.UI
                 {
                     InformationManager.ShowInquiry(new InquiryData(
                         Localizer.Get("fief_grant_title"),
-                        Localizer.Get("fief_auction_notice_native", auction.SettlementName, auction.BasePrice, 5),
+                        Localizer.Get("fief_auction_notice_native", auction.SettlementName, auction.BasePrice, FiefAuctionEngine.MaxFiefsForBid),
                         true,
                         false,
                         Localizer.Get("fief_auction_ok"),
@@ -185,8 +185,8 @@ namespace CalradiaRoundtable.UI
                                     "fief_auction_preview_loan",
                                     v,
                                     gap,
-                                    0.05f.ToString("P0"),
-                                    168);
+                                    FiefAuctionEngine.LoanInterestRate.ToString("P0"),
+                                    FiefAuctionEngine.LoanTermDays);
                             }
 
                             return Localizer.Get("fief_auction_preview_ok", v);
@@ -271,8 +271,8 @@ namespace CalradiaRoundtable.UI
 
             // These must match the values shown in the bid preview, or the quoted loan terms will
             // differ from the offer.
-            int days = 168;
-            string rate = 0.05f.ToString("P0");
+            int days = FiefAuctionEngine.LoanTermDays;
+            string rate = FiefAuctionEngine.LoanInterestRate.ToString("P0");
             if (M2Ui.Enabled)
             {
                 M2ChoiceRequest req = new M2ChoiceRequest
