@@ -134,7 +134,7 @@ namespace CalradiaRoundtable.UI
             if (StateManager.IsDisloyalToClaim(state, playerClan))
             {
                 float d = StateManager.GetDisloyalty(state, playerClan);
-                RoundtableDiagnostics.Log($"[分封] 玩家竞标「{auction.SettlementName}」被拒：不忠 {d:0.0} ≥ {8f:0.0}，已失竞标资格");
+                RoundtableDiagnostics.Log($"[分封] 玩家竞标「{auction.SettlementName}」被拒：不忠 {d:0.0} ≥ {StateManager.DisloyaltyFiefThreshold:0.0}，已失竞标资格");
                 InformationManager.DisplayMessage(new InformationMessage(Localizer.Get(
                     "fief_notify_bid_blocked_disloyal",
                     d.ToString("0.0"))));

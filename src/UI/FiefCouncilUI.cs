@@ -208,7 +208,7 @@ namespace CalradiaRoundtable.UI
                         null,
                         canClaim
                             ? string.Format(Localizer.Get("fief_council_claim_detail"), ClaimInfluenceCost, name)
-                            : Localizer.Get("fief_council_claim_blocked_detail", disloyalty.ToString("0.0"), 8f.ToString("0.0"))));
+                            : Localizer.Get("fief_council_claim_blocked_detail", disloyalty.ToString("0.0"), StateManager.DisloyaltyFiefThreshold.ToString("0.0"))));
                 }
                 // Choosing "back" reaches the default branch in Apply, which returns to the
                 // settlement picker.
@@ -266,7 +266,7 @@ namespace CalradiaRoundtable.UI
                 elements.Add(new InquiryElement("claim", Localizer.Get("fief_council_claim", ClaimInfluenceCost), null, canClaim,
                     canClaim
                         ? string.Format(Localizer.Get("fief_council_claim_detail"), ClaimInfluenceCost, name)
-                        : Localizer.Get("fief_council_claim_blocked_detail", disloyalty.ToString("0.0"), 8f.ToString("0.0"))));
+                        : Localizer.Get("fief_council_claim_blocked_detail", disloyalty.ToString("0.0"), StateManager.DisloyaltyFiefThreshold.ToString("0.0"))));
             }
             elements.Add(new InquiryElement("back", Localizer.Get("fief_council_back"), null, true, Localizer.Get("fief_council_back_detail")));
 
