@@ -185,7 +185,7 @@ namespace CalradiaRoundtable.UI
                 if (playerRuler)
                 {
                     m2Items.Add(new M2ChoiceItem("keep", Localizer.Get("fief_council_keep"), Localizer.Get("fief_council_keep_hint"), true, null, Localizer.Get("fief_council_keep_detail")));
-                    m2Items.Add(new M2ChoiceItem("auction", Localizer.Get("fief_council_auction"), string.Format(Localizer.Get("fief_grant_auction_hint"), 3), true, null, string.Format(Localizer.Get("fief_council_auction_detail"), 3)));
+                    m2Items.Add(new M2ChoiceItem("auction", Localizer.Get("fief_council_auction"), string.Format(Localizer.Get("fief_grant_auction_hint"), FiefAuctionEngine.AuctionDurationDays), true, null, string.Format(Localizer.Get("fief_council_auction_detail"), FiefAuctionEngine.AuctionDurationDays)));
                     foreach (var clan in GrantCandidates(kingdom))
                     {
                         // M2 items only carry string ids, so clans are encoded as the prefix plus
@@ -252,7 +252,7 @@ namespace CalradiaRoundtable.UI
             if (playerRuler)
             {
                 elements.Add(new InquiryElement("keep", Localizer.Get("fief_council_keep"), null, true, Localizer.Get("fief_council_keep_detail")));
-                elements.Add(new InquiryElement("auction", Localizer.Get("fief_council_auction"), null, true, string.Format(Localizer.Get("fief_council_auction_detail"), 3)));
+                elements.Add(new InquiryElement("auction", Localizer.Get("fief_council_auction"), null, true, string.Format(Localizer.Get("fief_council_auction_detail"), FiefAuctionEngine.AuctionDurationDays)));
                 foreach (var clan in GrantCandidates(kingdom))
                 {
                     elements.Add(new InquiryElement(clan, Localizer.Get("fief_council_grant_to", clan.Name.ToString()), null, true, string.Format(Localizer.Get("fief_council_grant_detail"), clan.Name)));

@@ -46,15 +46,14 @@ namespace CalradiaRoundtable.UI
         {
             if (M2Ui.Enabled)
             {
-                // The literal 3 passed to the auction texts must match the 3 used in the
-                // standard-dialog path.
+                // The auction texts get AuctionDurationDays here and in the standard-dialog path.
                 var items = new List<M2ChoiceItem>
                 {
                     new M2ChoiceItem(IdKeep, Localizer.Get("fief_grant_keep"), Localizer.Get("fief_grant_keep_hint"), true, null,
                         Localizer.Get("fief_grant_keep_detail")),
                     new M2ChoiceItem(IdAuction, Localizer.Get("fief_grant_auction"),
-                        string.Format(Localizer.Get("fief_grant_auction_hint"), 3), true, null,
-                        string.Format(Localizer.Get("fief_grant_auction_detail"), 3, auction.BasePrice)),
+                        string.Format(Localizer.Get("fief_grant_auction_hint"), FiefAuctionEngine.AuctionDurationDays), true, null,
+                        string.Format(Localizer.Get("fief_grant_auction_detail"), FiefAuctionEngine.AuctionDurationDays, auction.BasePrice)),
                 };
                 foreach (var c in CandidateClans(kingdom, auction))
                 {
@@ -90,7 +89,7 @@ namespace CalradiaRoundtable.UI
             elements.Add(new InquiryElement(IdKeep, Localizer.Get("fief_grant_keep"), null, true,
                 Localizer.Get("fief_grant_keep_detail")));
             elements.Add(new InquiryElement(IdAuction, Localizer.Get("fief_grant_auction"), null, true,
-                string.Format(Localizer.Get("fief_grant_auction_detail"), 3, auction.BasePrice)));
+                string.Format(Localizer.Get("fief_grant_auction_detail"), FiefAuctionEngine.AuctionDurationDays, auction.BasePrice)));
             foreach (var c in CandidateClans(kingdom, auction))
             {
                 bool isTop = c.StringId == auction.TopContributorClanId;
