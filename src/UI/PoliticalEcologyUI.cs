@@ -75,16 +75,16 @@ namespace CalradiaRoundtable.UI
                 $"派系 {state.Factions?.Count ?? 0}，我方君主={me == kingdom.RulingClan}，" +
                 $"结盟闸={pactReason ?? "通"}，结派闸={factionReason ?? "通"}，训示闸={directiveReason ?? "通"}");
 
-            // The numeric literals here and in the pickers below only fill localized text.
-            // Changing them alters what the player reads, not what RoundtableEngine checks.
+            // The RoundtableEngine constants passed here and in the pickers below only fill
+            // localized text; the engine runs its own checks.
             var items = new List<M2ChoiceItem>
             {
                 new M2ChoiceItem("act_pact", Localizer.Get("politics_act_pact"),
                     string.Format(Localizer.Get("politics_act_pact_hint"),
-                        100, 20000),
+                        RoundtableEngine.PlayerPactInfluenceCost, RoundtableEngine.PlayerPactGoldCost),
                     pactReason == null, pactReason,
                     string.Format(Localizer.Get("politics_act_pact_detail"),
-                        0, 100, 20000)),
+                        RoundtableEngine.PlayerPactMinRelation, RoundtableEngine.PlayerPactInfluenceCost, RoundtableEngine.PlayerPactGoldCost)),
                 new M2ChoiceItem("act_faction", Localizer.Get("politics_act_faction"),
                     string.Format(Localizer.Get("politics_act_faction_hint"),
                         RoundtableEngine.PlayerFactionRelation),
@@ -106,7 +106,7 @@ namespace CalradiaRoundtable.UI
                 string.Format(Localizer.Get("politics_act_directive_hint"), state.Factions?.Count ?? 0),
                 directiveReason == null, directiveReason,
                 string.Format(Localizer.Get("politics_act_directive_detail"),
-                    10, 90)));
+                    RoundtableEngine.DirectiveObeyRelation, RoundtableEngine.DirectiveDurationDays)));
 
             var readonlyReason = Localizer.Get("politics_readonly_reason");
             foreach (var f in state.Factions ?? new List<ClanFaction>())
@@ -251,7 +251,7 @@ namespace CalradiaRoundtable.UI
             }
 
             ShowPicker(Localizer.Get("politics_pick_directive_title"),
-                string.Format(Localizer.Get("politics_pick_directive_desc"), 10),
+                string.Format(Localizer.Get("politics_pick_directive_desc"), RoundtableEngine.DirectiveObeyRelation),
                 items, Localizer.Get("politics_next"), id =>
                 {
                     // The faction is looked up again by leader clan id when the pick is made. If
@@ -295,7 +295,7 @@ namespace CalradiaRoundtable.UI
 
             ShowPicker(string.Format(Localizer.Get("politics_pick_directive_kind_title"), leaderName),
                 string.Format(Localizer.Get("politics_pick_directive_kind_desc"), leaderName,
-                    10, 90),
+                    RoundtableEngine.DirectiveObeyRelation, RoundtableEngine.DirectiveDurationDays),
                 items, Localizer.Get("politics_next"), id =>
                 {
                     // "revoke" must be checked before parsing, because it is not a number. Other
@@ -335,12 +335,12 @@ namespace CalradiaRoundtable.UI
                     string.Format(Localizer.Get("politics_rel_hint"), me.GetRelationWithClan(clan)),
                     block == null, block,
                     string.Format(Localizer.Get("politics_pact_target_detail"),
-                        clan.Name, me.GetRelationWithClan(clan), 100, 20000)));
+                        clan.Name, me.GetRelationWithClan(clan), RoundtableEngine.PlayerPactInfluenceCost, RoundtableEngine.PlayerPactGoldCost)));
             }
 
             ShowTargetPicker(kingdom, Localizer.Get("politics_pick_pact_title"),
-                string.Format(Localizer.Get("politics_pick_pact_desc"), 100, 20000, 0),
-                items, string.Format(Localizer.Get("politics_confirm_pact"), 100, 20000),
+                string.Format(Localizer.Get("politics_pick_pact_desc"), RoundtableEngine.PlayerPactInfluenceCost, RoundtableEngine.PlayerPactGoldCost, RoundtableEngine.PlayerPactMinRelation),
+                items, string.Format(Localizer.Get("politics_confirm_pact"), RoundtableEngine.PlayerPactInfluenceCost, RoundtableEngine.PlayerPactGoldCost),
                 clan => RoundtableEngine.PlayerForgePact(kingdom, clan));
         }
 
