@@ -27,7 +27,7 @@ namespace CalradiaRoundtable.UI
             _titleText = new TextObject(Localizer.Get("scene_rt_title"), null)
                 .SetTextVariable("KINGDOM", kingdom.Name)
                 .SetTextVariable("YEAR", now.GetYear)
-                .SetTextVariable("SEASON", GetSeasonCn(now))
+                .SetTextVariable("SEASON", GetSeasonName(now))
                 .SetTextVariable("DAY", now.GetDayOfSeason);
             _affirmativeText = new TextObject(Localizer.Get("scene_rt_continue"), null);
         }
@@ -94,7 +94,7 @@ namespace CalradiaRoundtable.UI
             return new SceneNotificationCharacter(hero.CharacterObject, eq, default, false, 0, 0, false);
         }
 
-        private static string GetSeasonCn(CampaignTime time)
+        private static string GetSeasonName(CampaignTime time)
         {
             switch (time.GetSeasonOfYear)
             {
