@@ -45,11 +45,11 @@ namespace CalradiaRoundtable.UI
             // clears both, so every exit path of the dialogs must reach it.
             if (_showing || _pending == null) return;
 
-            var target = _pending;
+            var kingdom = _pending;
             _showing = true;
             try
             {
-                ShowList(target);
+                ShowList(kingdom);
             }
             catch (Exception e)
             {
